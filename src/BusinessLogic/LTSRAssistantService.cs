@@ -266,11 +266,14 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
         {
             // The logging switches are written into AppSettings before Logger.Init, which is
             // presumably where the logger reads them. Changing the order would make Init miss
-            // these values.
-            ConfigurationManager.AppSettings.Set("LogToConsole", loggingConfiguration.LogToConsole ? "1" : "0");
-            ConfigurationManager.AppSettings.Set("LogToCDF", loggingConfiguration.LogToCDF ? "1" : "0");
-            ConfigurationManager.AppSettings.Set("LogToDebug", loggingConfiguration.LogToDebug ? "1" : "0");
-            ConfigurationManager.AppSettings.Set("LogToFile", loggingConfiguration.LogToFile ? "1" : "0");
+            // these values. They go through the exe's configuration, saved and then refreshed,
+            // because the in-memory AppSettings collection can be read-only.
+            System.Configuration.Configuration exeConfiguration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            Action<string, string> setAppSetting = (key, value) => { exeConfiguration.AppSettings.Settings.Remove(key); exeConfiguration.AppSettings.Settings.Add(key, value); };
+            setAppSetting("LogToConsole", loggingConfiguration.LogToConsole ? "1" : "0");
+            setAppSetting("LogToCDF", loggingConfiguration.LogToCDF ? "1" : "0");
+            setAppSetting("LogToDebug", loggingConfiguration.LogToDebug ? "1" : "0");
+            setAppSetting("LogToFile", loggingConfiguration.LogToFile ? "1" : "0");
             if (loggingConfiguration.LogToFile)
             {
                 string logFile = loggingConfiguration.LogFile;
@@ -279,8 +282,10 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                     logFile = StaticMethods.GetLogFilePath(logOutputDirectory, mAssemblyName);
                 }
                 mLogFilePath = logFile;
-                ConfigurationManager.AppSettings.Set("LogFileName", logFile);
+                setAppSetting("LogFileName", logFile);
             }
+            exeConfiguration.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("appSettings");
             string initializationMessage = string.Format(CultureInfo.InvariantCulture, "{0} Version: {1}{2}\r\n.Net Runtime: {3}\r\nPowerShell Version: {4}", mAssemblyName,
                 mAssemblyFileVersion, (CommonUtils.IsAdministrator() ? " Admin" : " Non-Admin") + " user", Environment.Version, PSHelper.GetPSVersion());
             Logger.Init("LTSRAssistant", "LTSRAssistant", "2CA974C5-D54D-48F9-9344-16B28B26E146");

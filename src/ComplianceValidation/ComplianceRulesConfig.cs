@@ -65,7 +65,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
                 // The version, ltsrVersion and description attributes are required; a missing one
                 // causes a NullReferenceException from .Value.
                 config.RuleSetVersion = config.ParseRuleSetVersion(root.Attribute("version").Value);
-                config.LTSRVersion = GalretiaVersion.ParseVersionString(root.Attribute("ltsrVersion").Value);
+                config.LTSRVersion = CtxVersion.ParseVersionString(root.Attribute("ltsrVersion").Value);
                 config.RuleSetDescription = root.Attribute("description").Value;
 
                 // optional fields
@@ -247,8 +247,8 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
             // INCLUDE: componentVersion
             XElement componentVersionElement = complianceRule.Element("componentVersion");
 
-            string minVersion = GalretiaVersion.ParseVersionString(componentVersionElement.Element("include").Element("min").Value);
-            string maxVersion = GalretiaVersion.ParseVersionString(componentVersionElement.Element("include").Element("max").Value);
+            string minVersion = CtxVersion.ParseVersionString(componentVersionElement.Element("include").Element("min").Value);
+            string maxVersion = CtxVersion.ParseVersionString(componentVersionElement.Element("include").Element("max").Value);
 
             VersionRange versionRange = new VersionRange(minVersion, maxVersion);
 
@@ -256,7 +256,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
             // RuleSetVersion. Only those three versions read an include/report element.
             if (LTSRAssistantService.mRuleSetVersion == "1.6" || LTSRAssistantService.mRuleSetVersion == "1.8" || LTSRAssistantService.mRuleSetVersion == "2.0")
             {
-                string reportingVersion = GalretiaVersion.ParseVersionString(
+                string reportingVersion = CtxVersion.ParseVersionString(
                     componentVersionElement.Element("include").Element("report").Value);
                 AddComponentRequiredLtsrVersion(component.ComponentID, reportingVersion);
             }
@@ -431,7 +431,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
             }
             else
             {
-                return new Version(GalretiaVersion.ParseVersionString(versionString));
+                return new Version(CtxVersion.ParseVersionString(versionString));
             }
         }
 

@@ -63,7 +63,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
                 if (rangeContainsComponentVersion)
                 {
                     // check whether the current component version is excluded from version range
-                    GalretiaVersionComparer comparer = new GalretiaVersionComparer();
+                    CtxVersionComparer comparer = new CtxVersionComparer();
                     // Exclusion matching uses GalretiaVersionComparer instead of default Version
                     // equality.
                     bool versionsIsExcluded = this.mComponentVersionExclusionList.Contains(instance.ComponentVersion, comparer);

@@ -86,7 +86,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
             if (OSVersionRange != null)
             {
                 // An OS version that cannot be converted yields Unknown, not NonCompliant.
-                Version tempOSVersion = GalretiaVersion.ConvertOSVersionString(instance.HostMachine.OSVersion);
+                Version tempOSVersion = CtxVersion.ConvertOSVersionString(instance.HostMachine.OSVersion);
                 if (tempOSVersion == null)
                 {
                     Logger.TraceWarning(MethodBase.GetCurrentMethod().Name, "OS Version \"{0}\" is not in correct format. Ignoring Rule {1}", instance.HostMachine.OSVersion, ID);

@@ -28,7 +28,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
         /// </summary>
         /// <param name="environment">The environment to validate</param>
         /// <returns>A <see cref="EnvironmentValidationResult"/> object that summarizes the details of validation</returns>
-        public EnvironmentValidationResult Validate(GalretiaEnvironment environment)
+        public EnvironmentValidationResult Validate(CtxEnvironment environment)
         {
             // The Windows 10 VDA count is copied into the shared validator, so each Validate call
             // overwrites the previous environment's value.

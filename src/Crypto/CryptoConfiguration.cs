@@ -113,8 +113,8 @@ namespace Obrotro.LTSRAssistant.Crypto
         
         private void LoadCertificatePinSet()
         {
-            string[] certificates = { Resources.ObrotroSymbolServerGalretiaSymBase64EncodedCertificate, 
-                                        Resources.ObrotroSymbolServerGalretiaSuppToolsBase64EncodedCertificate,
+            string[] certificates = { Resources.ObrotroSymbolServerCtxSymBase64EncodedCertificate, 
+                                        Resources.ObrotroSymbolServerCtxSuppToolsBase64EncodedCertificate,
                                         Resources.ObrotroSymbolServerBase64EncodedCertificate3,
                                         Resources.ObrotroInsightServicesBase64EncodedCertificate,
                                         Resources.ObrotroInsightServicesRttfBase64EncodedCertificate,
@@ -124,15 +124,13 @@ namespace Obrotro.LTSRAssistant.Crypto
 
             foreach (var item in certificates)
             {
-                // Each certificate goes through a temporary .cer file because Import here takes a
-                // path; the file is deleted even when import fails.
+                // Each certificate goes through a temporary .cer file because the certificate is
+                // loaded from a path; the file is deleted even when import fails.
                 string certPath = FileUtilities.CreateTemporaryFile(".cer");
                 try
                 {
                     System.IO.File.WriteAllText(certPath, item);
-                    var certificate = new X509Certificate();
-
-                    certificate.Import(certPath);
+                    var certificate = new X509Certificate(certPath);
 
                     mCertificatePinSet.Add(certificate);
                 }

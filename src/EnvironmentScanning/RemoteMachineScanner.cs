@@ -4,7 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using Obrotro.LTSRAssistant.EnvironmentScanning;
 using Obrotro.LTSRAssistant.Messages;
 
-using Obrotro.SuppTools.Utility;
 
 namespace Obrotro.LTSRAssistant.EnvironmentScanning
 {

@@ -3,6 +3,7 @@ using System.Management.Automation;
 using System.Reflection;
 using System.Threading;
 using Obrotro.LTSRAssistant.BusinessLogic;
+using Obrotro.LTSRAssistant.Common;
 using Obrotro.LTSRAssistant.Messages;
 using Obrotro.LTSRAssistant.Utilities;
 using static Obrotro.LTSRAssistant.Utilities.PSHelper;
@@ -20,7 +21,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
         /// </summary>
         private static readonly object mResultLock = new object();
 
-        private GalretiaPSCommand mPSCommand;
+        private CtxPSCommand mPSCommand;
         /// <summary>
         /// Holds the count of the nubmer of records to be skipped from fetching next time.
         /// </summary>
@@ -46,7 +47,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
         {
             // Each scanner owns its own command object; the event handlers attached in Scan stay
             // on it for the scanner's lifetime.
-            mPSCommand = new GalretiaPSCommand();
+            mPSCommand = new CtxPSCommand();
         }
 
         /// <summary>
@@ -198,7 +199,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                     Version agentVersion = null;
                     // A parse failure leaves agentVersion null, and the instance is still added
                     // without a version.
-                    GalretiaVersion.TryParse(GetSingleValue(psObject, "AgentVersion"),
+                    CtxVersion.TryParse(GetSingleValue(psObject, "AgentVersion"),
                         out agentVersion);
 
                     var machine = new Machine

@@ -15,7 +15,7 @@ namespace Obrotro.LTSRAssistant.Utilities
 	/// <summary>
 	/// File system helper methods.
 	/// </summary>
-	public class FileUtilities
+	public static partial class FileUtilities
 	{
 		/// <summary>
 		/// Ensures a directory within the user's personal appdata. If it doesn't exist, it creates the folder.

@@ -7,7 +7,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
 using Obrotro.LTSRAssistant.Common;
-using Obrotro.LTSRAssistant.CommonLib.ToolsConifgService;
+using CommonLib.ToolsConifgService;
 using Obrotro.LTSRAssistant.Properties;
 #endregion
 

@@ -33,7 +33,7 @@ namespace Obrotro.LTSRAssistant.Utilities
         /// Same null-dropping rule as above; the class constraint lets the result be compared with
         /// null.
         /// </summary>
-        public static List<TDest> TransformCollection<TSource, TDest>(IEnumerable<TSource> source, Func<TSource, TDest> func) where TDest : class
+        public static List<TDest> TransformCollection<TSource, TDest>(this IEnumerable<TSource> source, Func<TSource, TDest> func) where TDest : class
         {
             List<TDest> target = new List<TDest>(source.Count());
             foreach (var item in source)

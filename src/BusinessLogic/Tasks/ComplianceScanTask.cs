@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using System.Web.UI;
 using System.Management.Automation;
 
 using Obrotro.LTSRAssistant.Utilities;
-using Obrotro.LTSRAssistant.Exceptions;
-using Obrotro.LTSRAssistant.Messages.ScriptingService;
 
 namespace Obrotro.LTSRAssistant.BusinessLogic.Tasks
 {

@@ -31,11 +31,11 @@ namespace Obrotro.LTSRAssistant.Reporting.SerializedObjects {
         
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
-        public ComponentSummary citrixstudio;
+        public ComponentSummary obrotrostudio;
         
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
-        public ComponentSummary citrixdirector;
+        public ComponentSummary obrotrodirector;
         
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
@@ -119,7 +119,7 @@ namespace Obrotro.LTSRAssistant.Reporting.SerializedObjects {
         
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
-        public ComponentSummary linuxVDA;
+        public ComponentSummary linuxvda;
     }
 }
 

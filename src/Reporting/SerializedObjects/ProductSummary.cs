@@ -16,7 +16,7 @@ namespace Obrotro.LTSRAssistant.Reporting.SerializedObjects
         public string csvReport;
 
         /// <remarks/>
-        [System.Xml.Serialization.XmlArrayAttribute("Updates", Form = System.Xml.Schema.XmlSchemaForm.Unqualified)]
+        [System.Xml.Serialization.XmlArrayAttribute("updates", Form = System.Xml.Schema.XmlSchemaForm.Unqualified)]
         [System.Xml.Serialization.XmlArrayItemAttribute("update",
             Form = System.Xml.Schema.XmlSchemaForm.Unqualified,
             DataType = "normalizedString", IsNullable = false)]

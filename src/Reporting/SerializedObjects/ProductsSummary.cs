@@ -31,11 +31,11 @@ namespace Obrotro.LTSRAssistant.Reporting.SerializedObjects {
         
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
-        public ProductSummary citrixstudio;
+        public ProductSummary obrotrostudio;
         
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]
-        public ProductSummary citrixdirector;
+        public ProductSummary obrotrodirector;
         
         /// <remarks/>
         [System.Xml.Serialization.XmlElementAttribute(Form=System.Xml.Schema.XmlSchemaForm.Unqualified)]

@@ -11,7 +11,7 @@ namespace Obrotro.LTSRAssistant.Utilities.Compression
     /// <summary>
     /// Represents a Zip archive
     /// </summary>
-    public class ZipArchive : ICtxZip
+    public class ZipArchive : ICtxZip, IDisposable
     {
         private FileMode zipMode;
         private Package zipPackage;
