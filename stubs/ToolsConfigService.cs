@@ -29,7 +29,7 @@ namespace CommonLib.ToolsConifgService
             try
             {
                 string baseUrl = ConfigurationManager.AppSettings["ToolsConfigServiceUrl"] ?? string.Empty;
-                Uri root = new Uri(new Uri(AppDomain.CurrentDomain.BaseDirectory), baseUrl.TrimEnd('/') + "/");
+                Uri root = new Uri(new Uri(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/"), baseUrl.TrimEnd('/') + "/");
                 Uri url = new Uri(root, ToolName + "/" + path);
                 result.Url = url.AbsoluteUri;
                 using (WebClient client = new WebClient())
