@@ -1097,7 +1097,7 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                 if (!mPendingOperation.Parameters.ScanOnly)
                 {
                     // The error text is inserted into the HTML without escaping.
-                    GenerateErrorHtmlReport(ReportHtmlFile, ex.Message);
+                    GenerateErrorHtmlReport(mPendingOperation.Parameters.ReportHtmlFile, ex.Message);
                 }
                 // Signal task abnormal termination
                 asyncResult.SignalAbnormalTermination(ex);

@@ -31,8 +31,9 @@ namespace Obrotro.LTSRAssistant.Utilities
             // Check if the string is empty
             if (string.IsNullOrEmpty(pathName)) return false;
 
-            // Check if string contains an illegal character
-            if (pathName.IndexOfAny(IllegalFileNameCharacters) != -1) return false;
+            // Check if string contains an illegal character. The platform's own directory
+            // separator is not one: on Windows it is '\' already, elsewhere it is '/'.
+            if (pathName.Replace(System.IO.Path.DirectorySeparatorChar, '\\').IndexOfAny(IllegalFileNameCharacters) != -1) return false;
 
             // Check if string starts with an illegal character
             if (IllegalFileNameStartCharacters.Contains(pathName[0])) return false;

@@ -87,7 +87,7 @@ namespace Obrotro.LTSRAssistant.Tests
             ComplianceScanParameters reportOnly = Parameters();
             reportOnly.ReportOnly = true;
             Assert.Throws<MissingComplianceScanParameterException>(() => reportOnly.Validate());
-            reportOnly.ScanXmlFile = "scan/result.xml";
+            reportOnly.ScanXmlFile = "scan|result.xml";
             Assert.Throws<InvalidFilenameException>(() => reportOnly.Validate());
 
             ComplianceScanParameters scanOnly = Parameters();

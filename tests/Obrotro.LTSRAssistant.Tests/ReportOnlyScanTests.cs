@@ -3,7 +3,6 @@ using System.Linq;
 using Obrotro.LTSRAssistant.BusinessLogic;
 using Obrotro.LTSRAssistant.Utilities;
 using Xunit;
-using SerializedObjects = Obrotro.LTSRAssistant.Reporting.SerializedObjects;
 
 namespace Obrotro.LTSRAssistant.Tests
 {
@@ -15,7 +14,7 @@ namespace Obrotro.LTSRAssistant.Tests
             LTSRAssistantService service = TestService.Initialize();
             service.Scan(TestService.ReportOnly("report-only"));
 
-            var report = (SerializedObjects.ComplianceReport)service.DeserializeComplianceReportXmlFile(service.ReportXmlFile);
+            var report = TestService.Report(service);
             Assert.Contains(report.compliantMachines, m => m.hostName == "ddc01.example.local" && m.componentName == "brokerservice");
             Assert.Contains(report.nonCompliantMachines, m => m.hostName == "vda-w10-02.example.local");
             Assert.DoesNotContain(report.compliantMachines, m => m.hostName == "vda-w10-02.example.local");
