@@ -4,7 +4,7 @@
 // counterpart here) and then writes each trace line to the console, the debugger and/or the
 // log file. It never throws, and formats a message only when arguments are given.
 using System;
-using System.Configuration;
+using Obrotro.LTSRAssistant.Stubs;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -31,15 +31,15 @@ namespace Obrotro.Fma.Sdk.Utilities
             {
                 try
                 {
-                    mToConsole = ConfigurationManager.AppSettings["LogToConsole"] == "1";
-                    mToDebug = ConfigurationManager.AppSettings["LogToDebug"] == "1";
-                    string fileName = ConfigurationManager.AppSettings["LogFileName"];
+                    mToConsole = StandInSettings.Get("LogToConsole") == "1";
+                    mToDebug = StandInSettings.Get("LogToDebug") == "1";
+                    string fileName = StandInSettings.Get("LogFileName");
                     if (mFile != null)
                     {
                         mFile.Dispose();
                         mFile = null;
                     }
-                    if (ConfigurationManager.AppSettings["LogToFile"] == "1" && !string.IsNullOrEmpty(fileName))
+                    if (StandInSettings.Get("LogToFile") == "1" && !string.IsNullOrEmpty(fileName))
                     {
                         // Shared read, so the file can be zipped into the upload package while open.
                         FileStream stream = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.Read);

@@ -217,7 +217,7 @@ namespace Obrotro.LTSRAssistant.Stubs
         /// <summary>Reads the site file, with {MACHINE} replaced by this machine's name.</summary>
         public static XElement LoadSite()
         {
-            string path = ConfigurationManager.AppSettings["StandInSiteFile"];
+            string path = StandInSettings.Get("StandInSiteFile");
             if (string.IsNullOrEmpty(path))
             {
                 throw new ConfigurationErrorsException("The appSettings key 'StandInSiteFile' (the stand-in site file) is not set.");

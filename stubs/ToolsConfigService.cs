@@ -3,7 +3,7 @@
 // appSettings value "ToolsConfigServiceUrl": a file: or http: URL, or a folder relative to the
 // program's own folder. The repository's stubs/toolsconfig/ holds the files it serves.
 using System;
-using System.Configuration;
+using Obrotro.LTSRAssistant.Stubs;
 using System.Net;
 using System.Text;
 
@@ -28,7 +28,7 @@ namespace CommonLib.ToolsConifgService
             ToolsConifgResult result = new ToolsConifgResult();
             try
             {
-                string baseUrl = ConfigurationManager.AppSettings["ToolsConfigServiceUrl"] ?? string.Empty;
+                string baseUrl = StandInSettings.Get("ToolsConfigServiceUrl") ?? string.Empty;
                 Uri root = new Uri(new Uri(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/"), baseUrl.TrimEnd('/') + "/");
                 Uri url = new Uri(root, ToolName + "/" + path);
                 result.Url = url.AbsoluteUri;

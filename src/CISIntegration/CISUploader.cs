@@ -1035,15 +1035,15 @@ namespace Obrotro.LTSRAssistant.CISIntegration
                         // that follows sees a count no other chunk thread can change in between.
                         Interlocked.Increment(ref this.mNumberOfChunksUploaded);
 
-                        // check if the current chunk is the last one and that there are no upload issues with it (status should be "COMPLETE")
+                        // NOTE: The CIS Specification describes the status as exact uppercase "COMPLETE", as we are getting in response "Complete" to be safe we are using case insensitive check
+                        // The reply to the chunk that completes the bundle can be counted before the
+                        // replies to chunks sent alongside it, so a COMPLETE from any chunk counts.
+                        mUploadComplete |= string.Equals(uploadStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase);
+
+                        // check if the current chunk is the last one and that the upload has been reported complete
                         if (mNumberOfChunksUploaded == mTotalChunkCount)
                         {
-                            // NOTE: The CIS Specification describes the status as exact uppercase "COMPLETE", as we are getting in response "Complete" to be safe we are using case insensitive check
-                            if (string.Equals(uploadStatus, "COMPLETE", StringComparison.OrdinalIgnoreCase))
-                            {
-                                mUploadComplete = true;
-                            }
-                            else
+                            if (!mUploadComplete)
                             {
                                 // Thrown while the lock is held, and caught below, which marks the
                                 // whole upload as fatal even though every chunk was sent.
