@@ -8,6 +8,7 @@ using System.Threading;
 using Obrotro.LTSRAssistant.BusinessLogic;
 using Obrotro.LTSRAssistant.CISIntegration;
 using Obrotro.LTSRAssistant.Common;
+using Obrotro.LTSRAssistant.Utilities;
 
 namespace Obrotro.LTSRAssistant.Cli
 {
@@ -29,6 +30,8 @@ namespace Obrotro.LTSRAssistant.Cli
                 LTSRConstants.UploadServiceBTSUrl = new Uri(uploadUrl);
                 LTSRConstants.UploadServiceRttfUrl = new Uri(uploadUrl);
             }
+            // Where the exception handler's native library is absent, this does nothing.
+            Utilities.CtxEH.CtxEH.InitializeAndEnableExceptionHandler(false);
             LTSRAssistantService service = LTSRAssistantService.Instance;
             try
             {
@@ -43,6 +46,11 @@ namespace Obrotro.LTSRAssistant.Cli
                 service.Initialize(logging, StaticMethods.AssemblyName, StaticMethods.AssemblyVersion, StaticMethods.AssemblyFileVersion,
                     StaticMethods.Description, StaticMethods.ProductTitle, StaticMethods.GetDeploymentDate(Assembly.GetEntryAssembly()),
                     logDirectory, appDataDirectory);
+                SelfUpdateChecker updateChecker = new SelfUpdateChecker();
+                if (updateChecker.CheckForUpdate())
+                {
+                    Console.WriteLine("{0}: {1} {2}", updateChecker.DialogTitle, updateChecker.DialogMessage, updateChecker.UpdateUrl);
+                }
                 ComplianceScanParameters parameters = service.LoadConfiguration(args[0]);
                 if (args.Length > 1)
                 {
@@ -71,6 +79,7 @@ namespace Obrotro.LTSRAssistant.Cli
             finally
             {
                 service.Shutdown();
+                Utilities.CtxEH.CtxEH.DisableExceptionHandler();
             }
         }
 

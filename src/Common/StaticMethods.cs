@@ -204,6 +204,12 @@ namespace Obrotro.LTSRAssistant.Common
                 // For example, an assembly named Tool in C:\App with the default extension gives
                 // C:\App\Tool.EXE.
                 var targetfile = Path.Combine(exePath, assemblyName + fileExtension);
+                // File names compare without case on Windows; elsewhere the assembly's own file
+                // (e.g. Tool.exe) stands for the same name.
+                if (!File.Exists(targetfile) && string.Equals(assembly.Location, targetfile, StringComparison.OrdinalIgnoreCase))
+                {
+                    targetfile = assembly.Location;
+                }
 
                 if (File.Exists(targetfile))
                 {
