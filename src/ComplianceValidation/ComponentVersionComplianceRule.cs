@@ -64,7 +64,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
                 {
                     // check whether the current component version is excluded from version range
                     CtxVersionComparer comparer = new CtxVersionComparer();
-                    // Exclusion matching uses GalretiaVersionComparer instead of default Version
+                    // Exclusion matching uses CtxVersionComparer instead of default Version
                     // equality.
                     bool versionsIsExcluded = this.mComponentVersionExclusionList.Contains(instance.ComponentVersion, comparer);
                     if (versionsIsExcluded)
