@@ -269,7 +269,7 @@ namespace Obrotro.LTSRAssistant.Stubs
             }
             var exception = new InvalidOperationException(string.Format(
                 "Error communicating with the service: Unable to connect to the remote server at '{0}'.", address));
-            errors.Add(new ErrorRecord(exception, "Obrotro.XDPowerShell.Broker.CouldNotContactService," + command.Text, ErrorCategory.ConnectionError, address));
+            errors.Add(new ErrorRecord(exception, "Obrotro.Broker.CouldNotContactService," + command.Text, ErrorCategory.ConnectionError, address));
             return false;
         }
 
@@ -394,7 +394,7 @@ namespace Obrotro.LTSRAssistant.Stubs
                 XElement host = FindHost(site, computer);
                 if (host == null)
                 {
-                    string message = string.Format("Connecting to remote server {0} failed with the following error message : WinRM cannot process the request. The following error occurred while using Kerberos authentication: Cannot find the computer {0}. Verify that the computer exists on the network and that the name provided is spelled correctly. For more information, see the about_Remote_Troubleshooting Help topic.", computer);
+                    string message = string.Format("Connecting to remote server {0} failed with the following error message : WinRM cannot process the request: the computer {0} is not on the network.", computer);
                     var record = new ErrorRecord(new PSRemotingTransportException(message), "NetworkPathNotFound,PSSessionStateBroken", ErrorCategory.OpenError, computer);
                     record.ErrorDetails = new ErrorDetails("[" + computer + "] " + message);
                     errors.Add(record);

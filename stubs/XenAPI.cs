@@ -35,7 +35,7 @@ namespace XenAPI
             }
             if (username != (string)host.Attribute("username") || password != (string)host.Attribute("password"))
             {
-                throw new Failure("SESSION_AUTHENTICATION_FAILED", username, "Authentication failure");
+                throw new Failure("SESSION_AUTHENTICATION_FAILED", "wrong user name or password for " + username + ".");
             }
             mHost = host;
             mHostRef = "OpaqueRef:" + Guid.NewGuid();
@@ -51,11 +51,11 @@ namespace XenAPI
         {
             if (mHost == null)
             {
-                throw new Failure("SESSION_INVALID", mAddress);
+                throw new Failure("SESSION_INVALID", "no session is logged in to " + mAddress + ".");
             }
             if (opaqueRef != null && opaqueRef != mHostRef)
             {
-                throw new Failure("HANDLE_INVALID", "host", opaqueRef);
+                throw new Failure("HANDLE_INVALID", "no host " + opaqueRef + ".");
             }
             return mHost;
         }
@@ -106,22 +106,12 @@ namespace XenAPI
         }
     }
 
-    /// <summary>An error the server returns, e.g. SESSION_AUTHENTICATION_FAILED.</summary>
+    /// <summary>An error the server returns, e.g. SESSION_AUTHENTICATION_FAILED, with its code first.</summary>
     internal class Failure : Exception
     {
-        private static readonly Dictionary<string, string> Descriptions = new Dictionary<string, string>
+        public Failure(string code, string message)
+            : base(code + ": " + message)
         {
-            { "SESSION_AUTHENTICATION_FAILED", "The credentials given by the user are incorrect, so access has been denied, and you have not been issued a session handle." },
-            { "SESSION_INVALID", "You gave an invalid session reference. It may have been invalidated by a server restart, or timed out. Get a new session handle, using one of the session.login_ calls." },
-            { "HANDLE_INVALID", "You gave an invalid object reference. The object may have recently been deleted." },
-        };
-
-        public Failure(params string[] errorDescription)
-            : base(errorDescription[0] + ": " + Descriptions[errorDescription[0]])
-        {
-            ErrorDescription = errorDescription.ToList();
         }
-
-        public List<string> ErrorDescription { get; private set; }
     }
 }

@@ -30,6 +30,6 @@ $addresses = [string[]]@(Get-CimInstance -ClassName Win32_NetworkAdapterConfigur
     SCOMMPXSVersion   = Get-ManagementPackVersion 'Obrotro SCOM Management Pack for XenServer*'
     SCOMMPSTVersion   = Get-ManagementPackVersion 'Obrotro SCOM Management Pack for StoreFront*'
     SCOMMPLSVersion   = Get-ManagementPackVersion 'Obrotro SCOM Management Pack for License Server*'
-    SCOMMPXAXDVersion = Get-ManagementPackVersion 'Obrotro SCOM Management Pack for XenApp and XenDesktop*'
+    SCOMMPXAXDVersion = Get-ManagementPackVersion 'Obrotro SCOM Management Pack for the site*'
     SCOMMPPVSVersion  = Get-ManagementPackVersion 'Obrotro SCOM Management Pack for Provisioning Services*'
 }
