@@ -315,15 +315,23 @@ namespace Obrotro.LTSRAssistant.Common
             {
                 if (new FileInfo(logFilePath).Length > LTSRConstants.MaxLogFileSize)
                 {
-                    // Every .old file in the directory is removed, not only this log's backup, so
-                    // at most one backup stays per rotation.
-                    foreach (var fileName in Directory.GetFiles(directory, "*" + BackupFileExtension))
+                    try
                     {
-                        File.Delete(fileName);
-                    }
+                        // Every .old file in the directory is removed, not only this log's backup, so
+                        // at most one backup stays per rotation.
+                        foreach (var fileName in Directory.GetFiles(directory, "*" + BackupFileExtension))
+                        {
+                            File.Delete(fileName);
+                        }
 
-                    // Archieve log file
-                    File.Move(logFilePath, logFilePath + ".old");
+                        // Archieve log file
+                        File.Move(logFilePath, logFilePath + ".old");
+                    }
+                    catch (IOException)
+                    {
+                        // Another running instance holds the log open; the log is rotated on a
+                        // later lookup.
+                    }
                 }
             }
         }

@@ -54,13 +54,13 @@ namespace Obrotro.LTSRAssistant.Crypto
 
         /// <summary>
         /// SecurityProtocol is set to Tls1.1, Tls1.2 and Tls1.3 by default.
-        /// If that does not succeed, will try to set to Tls1.1.
+        /// If that does not succeed, will try to set to Tls1.1 and Tls1.2.
         /// </summary>
         public static void SetSecurityProtocol()
         {
             try
             {
-                // If the OS rejects the combined value, the catch falls back to TLS 1.1 alone.
+                // If the OS rejects the combined value, the catch falls back to TLS 1.1 and 1.2.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | Tls13;
                 // ProtocolType mirrors the last value that was set successfully; it stays at
                 // default when both attempts fail.
@@ -71,8 +71,8 @@ namespace Obrotro.LTSRAssistant.Crypto
                 try
                 {
                     // Best effort: If the OS does not support TLS 1.2, this won't work and we catch the exception thrown
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11;
-                    ProtocolType = SecurityProtocolType.Tls11;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ProtocolType = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 }
                 catch
                 {

@@ -143,7 +143,11 @@ namespace Obrotro.LTSRAssistant.Crypto
                     {
                         Logger.TraceErrNoSrc("Fail over to Tls1.2 or Tls1.1 in case the current CLR supports Tls1.2 or Tls1.3 but it is disabled in registry or not supported by OS.");
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11;
-                        return SendWebRequest(request, data, dataLength, out responseMsg, out errorMsg);
+                        CryptoConfiguration.ProtocolType = ServicePointManager.SecurityProtocol;
+                        // A submitted request can't be sent again, so the retry sends a new one.
+                        var retryRequest = (HttpWebRequest)WebRequest.Create(request.RequestUri);
+                        retryRequest.ContentType = request.ContentType;
+                        return SendWebRequest(retryRequest, data, dataLength, out responseMsg, out errorMsg);
                     }
                 }
                 return HandleWebException(exception, request, out errorMsg);
@@ -306,8 +310,8 @@ namespace Obrotro.LTSRAssistant.Crypto
                 {
                     sb.Append(Char.ToLowerInvariant(buf[i]));
                 }
-                response = sb.ToString();
-                if (response.Contains("<html"))
+                response = new string(buf, 0, length);
+                if (sb.ToString().Contains("<html"))
                 {
                     isErrorPage = true;
                 }

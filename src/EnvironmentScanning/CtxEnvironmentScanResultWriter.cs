@@ -52,8 +52,8 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
         }
 
         /// <summary>
-        /// Both environment kinds produce an element named siteEnvironment; a single-machine scan
-        /// is told apart only by the missing sitename child.
+        /// A site gives a siteEnvironment element and a single machine a singleMachineEnvironment
+        /// element, the two that the reader tells apart.
         /// </summary>
         private XElement GetEnvironmentElement(CtxEnvironment ctxEnvironment)
         {
@@ -68,7 +68,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
             }
             else if (ctxEnvironment is SingleMachineEnvironment sme)
             {
-                element = new XElement("siteEnvironment",
+                element = new XElement("singleMachineEnvironment",
                         new XElement("hostNameOrIpv4Address", sme.HostNameOrIpv4Address ?? string.Empty)
                     );
             }

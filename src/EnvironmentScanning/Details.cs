@@ -64,9 +64,10 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
 
         private void AsyncOperation()
         {
+            XenServerTester myXsTester = null;
             try
             {
-                XenServerTester myXsTester = new XenServerTester(this.HostNameOrIpv4Address, this.mUserName, this.mPassword);
+                myXsTester = new XenServerTester(this.HostNameOrIpv4Address, this.mUserName, this.mPassword);
                 XenAPI.Session mySession = myXsTester.GetSession();
                 List<XenAPI.XenRef<XenAPI.Host>> xenHosts = XenAPI.Host.get_all(mySession);
                 // These locals are shared across loop iterations; TryGetValue sets a missing key
@@ -94,14 +95,14 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                     Instance i = new Instance { HostMachine = m, HostComponent = c, ComponentVersion = myVer };
                     mEnvironment.InstanceList.Add(i);
                 }
-                // The session is only disconnected on success; an exception thrown inside the loop
-                // skips this call.
                 myXsTester.DisconnectXenServer();
             }
             catch (Exception e)
             {
                 this.AddError(new ScanErrorRecord(e.Message));
                 Logger.TraceException(MethodBase.GetCurrentMethod().Name, "Failure at XenServer scan of {0}", e, true, false);
+                // A session opened before the failure is closed too.
+                myXsTester?.DisconnectXenServer();
             }
             finally
             {
@@ -348,8 +349,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                         }
                         else
                         {
-                            // Completed and no errors...
-                            this.IsError = false;
+                            // Completed and no errors; errors of an earlier scan in the list stay.
                             Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "Remote scan was completed: {0}", remoteScanner.HostNameOrIpv4Address);
                         }
 

@@ -433,14 +433,24 @@ namespace Obrotro.LTSRAssistant.Utilities
             // session state.
             ps.Runspace = RunspaceFactory.CreateRunspace(mSessionState);
             ps.Runspace.Open();
-            scriptBuilderAction(ps);
+            try
+            {
+                scriptBuilderAction(ps);
 
-            PSDataCollection<PSObject> outputCollection = new PSDataCollection<PSObject>();
-            outputCollection.DataAdded += RunAsyncDataAdded;
-            ps.Streams.Error.DataAdded += RunAsyncErrorAdded;
+                PSDataCollection<PSObject> outputCollection = new PSDataCollection<PSObject>();
+                outputCollection.DataAdded += RunAsyncDataAdded;
+                ps.Streams.Error.DataAdded += RunAsyncErrorAdded;
 
-            //Call a begininvoke which can execute the powershell command by passing in the callback and also the callback function.
-            return ps.BeginInvoke<PSObject, PSObject>(null, outputCollection, null, RunAsyncCallback, ps);
+                //Call a begininvoke which can execute the powershell command by passing in the callback and also the callback function.
+                return ps.BeginInvoke<PSObject, PSObject>(null, outputCollection, null, RunAsyncCallback, ps);
+            }
+            catch
+            {
+                // No handle reaches EndRunAsync, so the private runspace is released here.
+                ps.Runspace.Dispose();
+                ps.Dispose();
+                throw;
+            }
         }
 
 

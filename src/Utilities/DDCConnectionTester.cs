@@ -336,15 +336,25 @@ namespace Obrotro.LTSRAssistant.Utilities
         {
             var hostEntry = Dns.GetHostEntry(server);
 
-            // Addresses are tried in DNS order. A failed Connect throws, so later addresses are
-            // never tried after the first failure.
+            // Addresses are tried in DNS order. A failed Connect closes its socket and the next
+            // address is tried; the last failure is thrown when none connects.
+            SocketException lastFailure = null;
             foreach (IPAddress address in hostEntry.AddressList)
             {
                 var endPoint = new IPEndPoint(address, port);
                 var tempSocket =
                     new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
-                tempSocket.Connect(endPoint);
+                try
+                {
+                    tempSocket.Connect(endPoint);
+                }
+                catch (SocketException ex)
+                {
+                    tempSocket.Close();
+                    lastFailure = ex;
+                    continue;
+                }
 
                 if (tempSocket.Connected)
                 {
@@ -352,6 +362,10 @@ namespace Obrotro.LTSRAssistant.Utilities
                 }
             }
 
+            if (lastFailure != null)
+            {
+                throw lastFailure;
+            }
             return null;
         }
 

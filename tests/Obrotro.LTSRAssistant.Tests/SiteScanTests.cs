@@ -111,6 +111,21 @@ namespace Obrotro.LTSRAssistant.Tests
             Assert.Null(report.summary.siteName);
         }
 
+        [Fact]
+        public void MachineEnvironmentIsReadBackAsAMachine()
+        {
+            StringBuilder xml = new StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(xml))
+            {
+                new CtxEnvironmentScanResultWriter(writer).Write(new SingleMachineEnvironment { HostNameOrIpv4Address = "sf01.obrotro.test" });
+            }
+            using (XmlReader reader = XmlReader.Create(new StringReader(xml.ToString())))
+            {
+                var machine = Assert.IsType<SingleMachineEnvironment>(new CtxEnvironmentScanResultReader(reader).Read());
+                Assert.Equal("sf01.obrotro.test", machine.HostNameOrIpv4Address);
+            }
+        }
+
         private static PSCredential Credential(string user, string password)
         {
             SecureString secure = new SecureString();

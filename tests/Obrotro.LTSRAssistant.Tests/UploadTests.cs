@@ -14,6 +14,7 @@ using System.Threading;
 using Obrotro.LTSRAssistant.BusinessLogic;
 using Obrotro.LTSRAssistant.CISIntegration;
 using Obrotro.LTSRAssistant.Common;
+using Obrotro.LTSRAssistant.Crypto;
 using Obrotro.LTSRAssistant.Stubs.UploadService;
 using Xunit;
 
@@ -186,6 +187,33 @@ namespace Obrotro.LTSRAssistant.Tests
             last = UploadToScriptedService(200, "{\"status\":\"RECEIVED\"}");
             Assert.Equal(UPLOADSTATUS.STATUS_FATAL, last.UploadState);
             Assert.Equal("Last upload chunk status is not COMPLETE.", last.Message);
+        }
+
+        [Fact]
+        public void ShortBadRequestBodyIsReturnedAsSent()
+        {
+            int port = FreePort();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:" + port + "/");
+            listener.Start();
+            try
+            {
+                listener.BeginGetContext(ar =>
+                {
+                    HttpListenerContext context = listener.EndGetContext(ar);
+                    context.Response.StatusCode = 400;
+                    byte[] body = Encoding.UTF8.GetBytes("{\"id\":\"B1\"}");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }, null);
+                string reply;
+                Assert.Equal(400, WebRequestHelper.SendWebRequest((HttpWebRequest)WebRequest.Create("http://localhost:" + port + "/"), null, 0, out reply));
+                Assert.Equal("{\"id\":\"B1\"}", reply);
+            }
+            finally
+            {
+                listener.Close();
+            }
         }
 
         [Fact]

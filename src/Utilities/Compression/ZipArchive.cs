@@ -184,17 +184,19 @@ namespace Obrotro.LTSRAssistant.Utilities.Compression
             bool retVal = false;
             if (File.Exists(filePath))
             {
+                ZipArchive zipArchive = null;
                 try
                 {
                     // OpenOrCreate adds to an existing archive. An entry with the same name is
                     // replaced.
-                    ZipArchive zipArchive =  new ZipArchive(zipArchivePath, FileMode.OpenOrCreate);
+                    zipArchive =  new ZipArchive(zipArchivePath, FileMode.OpenOrCreate);
                     zipArchive.AddFile(filePath, relativeDir);
                     zipArchive.Close();
                 }
                 catch (Exception e)
                 {
                     Logger.TraceException(MethodBase.GetCurrentMethod().Name, e, true, false);
+                    zipArchive?.Close();
                     throw;
                 }
             }

@@ -30,9 +30,10 @@ namespace Obrotro.LTSRAssistant.Utilities.CtxEH
                 dllPath = "CCtxExceptionHandler.dll";
             }
 
-            // Only a bare file name is passed, so Windows resolves it through the normal DLL
-            // search order.
-            mModuleHandle = NativeMethods.LoadLibrary(dllPath);
+            // The module is loaded by full path from the registered folder only, never through
+            // the DLL search order; without a registered folder nothing is loaded.
+            DirectoryInfo libDir = GetLibraryDirectory();
+            mModuleHandle = libDir == null ? IntPtr.Zero : NativeMethods.LoadLibrary(Path.Combine(libDir.FullName, dllPath));
 
             if (mModuleHandle == IntPtr.Zero)
             {
