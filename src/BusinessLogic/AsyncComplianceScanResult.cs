@@ -106,11 +106,12 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
         {
             lock (mInstanceLock)
             {
-                mCompletedEvent.Set();
-
                 mIsCompleted = true;
                 mAbnormalTermination = false;
                 mStoredException = null;
+
+                // Set after the flags, so a released waiter reads the final state.
+                mCompletedEvent.Set();
             }
 
             // The callback is queued after the lock is released, so it runs on a thread pool
@@ -132,11 +133,11 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
         {
             lock (mInstanceLock)
             {
-                mCompletedEvent.Set();
-
                 mIsCompleted = true;
                 mAbnormalTermination = true;
                 mStoredException = e;
+
+                mCompletedEvent.Set();
             }
 
             if (UserCallback != null)
@@ -213,19 +214,12 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
 
         public void JoinWorkerThread()
         {
-            // The unlocked check is a fast path. The field is checked again under the lock because
-            // another caller may have joined and cleared it.
-            if (mWorkerThread != null)
+            // Joined without mInstanceLock, which the worker takes to report progress and its end.
+            System.Threading.Thread worker = mWorkerThread;
+            if (worker != null)
             {
-                lock (mInstanceLock)
-                {
-                    if (mWorkerThread != null)
-                    {
-                        // Waits without a timeout while holding mInstanceLock.
-                        mWorkerThread.Join();
-                        mWorkerThread = null;
-                    }
-                }
+                worker.Join();
+                mWorkerThread = null;
             }
         }
 
@@ -234,31 +228,19 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
         /// </summary>
         public bool JoinWorkerThread(int millisecondsTimeout)
         {
-            if (mWorkerThread != null)
+            System.Threading.Thread worker = mWorkerThread;
+            if (worker != null && worker.Join(millisecondsTimeout))
             {
-                lock (mInstanceLock)
-                {
-                    if (mWorkerThread != null)
-                    {
-                        if (mWorkerThread.Join(millisecondsTimeout))
-                            mWorkerThread = null;
-                    }
-                }
+                mWorkerThread = null;
             }
             return mWorkerThread == null;
         }
         public bool JoinWorkerThread(System.TimeSpan timeout)
         {
-            if (mWorkerThread != null)
+            System.Threading.Thread worker = mWorkerThread;
+            if (worker != null && worker.Join(timeout))
             {
-                lock (mInstanceLock)
-                {
-                    if (mWorkerThread != null)
-                    {
-                        if (mWorkerThread.Join(timeout))
-                            mWorkerThread = null;
-                    }
-                }
+                mWorkerThread = null;
             }
             return mWorkerThread == null;
         }

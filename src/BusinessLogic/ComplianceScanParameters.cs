@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Management.Automation;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -610,8 +611,8 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                 throw new MissingTopLevelComplianceScanParameterException();
             }
 
-            // Top-level parameters are mutually exclusive
-            if (!(ScanSite ^ ScanMachine ^ ReportOnly ^ !String.IsNullOrEmpty(MachinesFile)))
+            // Top-level parameters are mutually exclusive: exactly one is set
+            if (new[] { ScanSite, ScanMachine, ReportOnly, !String.IsNullOrEmpty(MachinesFile) }.Count(set => set) != 1)
             {
                 throw new InvalidComplianceScanParameterCombinationException(Messages.Message.Exception_MutuallyExclusiveComplianceScanParameters);
             }

@@ -289,12 +289,10 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
             if (mc.Count == 1)
             {
                 Match m = mc[0];
-                // A Match always holds one capture of itself, so the whole trimmed match is
-                // returned and never just the inner group; this relies on the anchored patterns
-                // leaving no surrounding text.
+                // The inner group holds the word without the whitespace around it.
                 if (m.Success && m.Captures.Count == 1)
                 {
-                    return m.Captures[0].Value;
+                    return m.Groups[1].Value;
                 }
             }
 
@@ -310,7 +308,7 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                 Match m = mc[0];
                 if (m.Success && m.Captures.Count == 1)
                 {
-                    return m.Captures[0].Value;
+                    return m.Groups[1].Value;
                 }
             }
 
@@ -340,9 +338,9 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                 Match m = mc[0];
                 if (m.Success && m.Captures.Count == 1)
                 {
-                    Capture capture = m.Captures[0];
-                    // Only the first character is checked, which the pattern has already limited
-                    // to t, f, 1 or 0 in any case.
+                    Capture capture = m.Groups[1];
+                    // Only the first character of the value without its surrounding whitespace is
+                    // checked, which the pattern has already limited to t, f, 1 or 0 in any case.
                     return capture.Length > 0 && (capture.Value[0] == 't' || capture.Value[0] == 'T' || capture.Value[0] == '1');
                 }
             }
@@ -358,7 +356,7 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                 Match m = mc[0];
                 if (m.Success && m.Captures.Count == 1)
                 {
-                    return m.Captures[0].Value;
+                    return m.Groups[1].Value;
                 }
             }
 

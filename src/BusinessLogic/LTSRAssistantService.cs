@@ -800,10 +800,12 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
         private void HandleScannerStateChangedEvent(Scanner scanner)
         {
             Logger.TraceEntryExit(MethodBase.GetCurrentMethod().Name, "entered");
-            // This handler runs on scanner threads without taking the instance lock.
-            if (mPendingOperation != null && scanner != null)
+            // This handler runs on scanner threads without taking the instance lock, so it reads the
+            // pending operation once; EndScan may clear the field meanwhile.
+            AsyncComplianceScanResult pendingOperation = mPendingOperation;
+            if (pendingOperation != null && scanner != null)
             {
-                if (!mPendingOperation.IsCancelled && !mPendingOperation.IsCompleted)
+                if (!pendingOperation.IsCancelled && !pendingOperation.IsCompleted)
                 {
                     switch (scanner.State)
                     {
@@ -812,10 +814,10 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                             break;
                         case ScannerState.Running:
                             string message = string.Format(Message.ProgressMessage_ScanRunning, scanner.HostNameOrIpv4Address);
-                            mPendingOperation.ProgressMessage = message;
+                            pendingOperation.ProgressMessage = message;
                             break;
                         case ScannerState.Completed:
-                            mPendingOperation.IncrementProgressValue();
+                            pendingOperation.IncrementProgressValue();
                             break;
                         default:
                             // Unexpected scanner state, ignore.
@@ -823,7 +825,7 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                     }
                 }
                 Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "Scanner host={0} state={1}", scanner.HostNameOrIpv4Address, scanner.State);
-                Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "Progress: {0} ({1}/{2})", mPendingOperation.ProgressMessage, mPendingOperation.ProgressValue, mPendingOperation.ProgressMaximum);
+                Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "Progress: {0} ({1}/{2})", pendingOperation.ProgressMessage, pendingOperation.ProgressValue, pendingOperation.ProgressMaximum);
             }
             Logger.TraceEntryExit(MethodBase.GetCurrentMethod().Name, "exiting");
         }
@@ -919,8 +921,8 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                         ThreadingHelper.WaitAll(asyncResults.TransformCollection(pendingResult => pendingResult.AsyncWaitHandle));
                         CheckScanAsyncResultsForErrors(asyncResults);
                         // Bar should get to 100% once all async scan results have completed
-                        mPendingOperation.ProgressValue = asyncResult.ProgressMaximum;
-                        mPendingOperation.ProgressMessage = string.Empty;
+                        asyncResult.ProgressValue = asyncResult.ProgressMaximum;
+                        asyncResult.ProgressMessage = string.Empty;
 
                         CtxEnvironment environment = null;
                         ControllerScanner controllerScanner = null;
@@ -1017,8 +1019,8 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                         scanResult.AsyncWaitHandle.WaitOne();
                         CheckScanAsyncResultsForErrors(new IAsyncResult[] { scanResult });
                         // Bar should get to 100% once all async scan results have completed
-                        mPendingOperation.ProgressValue = asyncResult.ProgressMaximum;
-                        mPendingOperation.ProgressMessage = string.Empty;
+                        asyncResult.ProgressValue = asyncResult.ProgressMaximum;
+                        asyncResult.ProgressMessage = string.Empty;
                         Scanner scanner = scanResult.AsyncState as Scanner;
                         if (scanner != null)
                         {
@@ -1094,10 +1096,10 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
             {
                 Logger.TraceException(MethodBase.GetCurrentMethod().Name, "Invalid Operation: ", ex, true, false);
                 // Last attempt to show the exception to the user
-                if (!mPendingOperation.Parameters.ScanOnly)
+                if (!asyncResult.Parameters.ScanOnly)
                 {
                     // The error text is inserted into the HTML without escaping.
-                    GenerateErrorHtmlReport(mPendingOperation.Parameters.ReportHtmlFile, ex.Message);
+                    GenerateErrorHtmlReport(asyncResult.Parameters.ReportHtmlFile, ex.Message);
                 }
                 // Signal task abnormal termination
                 asyncResult.SignalAbnormalTermination(ex);

@@ -57,9 +57,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
 
             XDocument xDocument = XDocument.Load(xmlReader);
 
-            // Only the first node is checked, so a leading comment or processing instruction makes
-            // the document count as invalid.
-            XElement root = xDocument.FirstNode as XElement;
+            XElement root = xDocument.Root;
             if (root != null && string.Compare(root.Name.ToString(), "ruleSet", true) == 0)
             {
                 // The version, ltsrVersion and description attributes are required; a missing one
@@ -107,9 +105,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
             // checking the parent's name.
             IEnumerable<XElement> rulesElementList = from c in xDocument.Descendants("rules") where c.Parent.Name.ToString() != "component" select c;
 
-            // A LINQ query never returns null, so this check cannot fire. An empty result would
-            // instead fail at ElementAt(0).
-            if (rulesElementList == null)
+            if (!rulesElementList.Any())
             {
                 throw new ArgumentException(LTSRAssistant.Messages.Message.Exception_ComplianceRulesXmlMissingComplianceRules);
             }
@@ -325,7 +321,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
 
             IEnumerable<XElement> componentRulesElementList = xDocument.Descendants("components");
 
-            if (componentRulesElementList == null)
+            if (!componentRulesElementList.Any())
             {
                 throw new ArgumentException(LTSRAssistant.Messages.Message.Exception_ComplianceRulesXmlMissingComponentRules);
             }
@@ -406,15 +402,15 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
 
         private string ParseRuleSetVersion(string p)
         {
-            // The anchored pattern allows at most one match. Captures[0] is the whole match, which
-            // may keep surrounding whitespace, so " 2.0 " may return " 2.0 ".
+            // The anchored pattern allows at most one match. Its group holds the version without
+            // the surrounding whitespace, so " 2.0 " returns "2.0".
             MatchCollection matches = mRuleSetVersionRegex.Matches(p);
             if (matches.Count == 1)
             {
                 Match m = matches[0];
                 if (m.Success && m.Captures.Count == 1)
                 {
-                    return m.Captures[0].Value;
+                    return m.Groups[1].Value;
                 }
             }
 

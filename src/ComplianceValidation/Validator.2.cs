@@ -301,9 +301,9 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation {
             html.AppendLine("<body>");
             html.AppendLine("<pre>");
 
-            // The report text is inserted without HTML encoding, so any markup characters in host
-            // names or messages are passed through unchanged.
-            html.Append(ToString());
+            // The report text is HTML-encoded, so markup characters in host names or messages show
+            // as text.
+            html.Append(System.Net.WebUtility.HtmlEncode(ToString()));
 
             html.AppendLine("</pre>");
             html.AppendLine("</body>");

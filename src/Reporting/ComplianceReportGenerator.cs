@@ -15,11 +15,10 @@ namespace Obrotro.LTSRAssistant.Reporting
     {
         private CumulativeUpdateMatrixConfiguration mUpdateConfiguration;
         /// <summary>
-        /// Static, so every Load call overwrites it and the rule-set checks in
-        /// GenerateComplianceReport follow the most recently loaded generator, not necessarily this
-        /// instance.
+        /// The rule-set version this generator was loaded for; the rule-set checks in
+        /// GenerateComplianceReport follow it.
         /// </summary>
-        private static string mRuleSetVersion;
+        private string mRuleSetVersion;
 
         private ComplianceReportGenerator(CumulativeUpdateMatrixConfiguration configuration)
         {
@@ -35,7 +34,6 @@ namespace Obrotro.LTSRAssistant.Reporting
         {
             Logger.TraceEntryExit(MethodBase.GetCurrentMethod().Name, "Entry");
 
-            mRuleSetVersion = ruleSetVersion;
             ComplianceReportGenerator complianceReport = null;
             if (xmlReader != null)
             {
@@ -56,6 +54,7 @@ namespace Obrotro.LTSRAssistant.Reporting
                     // The matched matrixSet is re-read as its own document, so its element becomes
                     // the root that CumulativeUpdateMatrixConfiguration.Load expects.
                     complianceReport = new ComplianceReportGenerator(CumulativeUpdateMatrixConfiguration.Load(matrixSetElements.ElementAt(0).CreateReader()));
+                    complianceReport.mRuleSetVersion = ruleSetVersion;
                 }
                 catch (Exception ex)
                 {

@@ -59,8 +59,7 @@ namespace Obrotro.LTSRAssistant.Reporting
         public void Render(Stream outputStream, Encoding encoding = null)
         {
             Logger.TraceEntryExit(MethodBase.GetCurrentMethod().Name, "Entry");
-            // The encoding is resolved but not passed on; output encoding comes from the
-            // stylesheet's output settings.
+            // The encoding, UTF-8 when null, replaces the stylesheet's output encoding.
             if(encoding == null)
             {
                 encoding = System.Text.Encoding.UTF8;
@@ -85,7 +84,9 @@ namespace Obrotro.LTSRAssistant.Reporting
                     // Use the XmlReaderSettings to create a validating XmlReader                
                     using (XmlReader validatingReader = XmlReader.Create(mReportXmlReader, settings))
                     {
-                        using (XmlWriter writer = XmlWriter.Create(outputStream, xslt.OutputSettings))
+                        XmlWriterSettings outputSettings = xslt.OutputSettings.Clone();
+                        outputSettings.Encoding = encoding;
+                        using (XmlWriter writer = XmlWriter.Create(outputStream, outputSettings))
                         {
                             xslt.Transform(validatingReader, mXsltArgs, writer);
                         }

@@ -269,7 +269,7 @@ namespace Obrotro.LTSRAssistant.Reporting
                 var match = matches[0];
                 if (match.Success && match.Captures.Count == 1)
                 {
-                    return match.Captures[0].Value;
+                    return match.Groups[1].Value;
                 }
             }
 

@@ -39,7 +39,7 @@ namespace Obrotro.LTSRAssistant.Reporting
 
         #region IReportRenderer Members
         /// <summary>
-        /// The encoding argument is not applied; xslt.OutputSettings decide the written encoding.
+        /// The encoding argument, UTF-8 when null, replaces the stylesheet's output encoding.
         /// </summary>
         public void Render(Stream outputStream, Encoding encoding = null)
         {
@@ -68,7 +68,9 @@ namespace Obrotro.LTSRAssistant.Reporting
                     // Use the XmlReaderSettings to create a validating XmlReader                
                     using (XmlReader validatingReader = XmlReader.Create(mReportXmlReader, settings))
                     {
-                        using (XmlWriter writer = XmlWriter.Create(outputStream, xslt.OutputSettings))
+                        XmlWriterSettings outputSettings = xslt.OutputSettings.Clone();
+                        outputSettings.Encoding = encoding;
+                        using (XmlWriter writer = XmlWriter.Create(outputStream, outputSettings))
                         {
                             xslt.Transform(validatingReader, writer);
                         }

@@ -53,6 +53,9 @@ namespace Obrotro.LTSRAssistant.Tests
             both.ScanMachine = true;
             both.ReportOnly = true;
             Assert.Throws<InvalidComplianceScanParameterCombinationException>(() => both.Validate());
+
+            both.ScanSite = true;
+            Assert.Throws<InvalidComplianceScanParameterCombinationException>(() => both.Validate());
         }
 
         [Fact]

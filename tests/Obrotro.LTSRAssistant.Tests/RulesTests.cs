@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml;
 using Obrotro.LTSRAssistant.BusinessLogic;
 using Obrotro.LTSRAssistant.ComplianceValidation;
@@ -163,6 +164,24 @@ namespace Obrotro.LTSRAssistant.Tests
             Assert.Equal("12345678", read.SupportCase);
             Assert.Equal(parameters.ScanXmlFile, read.ScanXmlFile);
             Assert.Equal(parameters.ReportHtmlFile, read.ReportHtmlFile);
+
+            string padded = Encoding.UTF8.GetString(stream.ToArray())
+                .Replace("<supportCase>12345678</supportCase>", "<supportCase> 12345678 </supportCase>")
+                .Replace("<deliveryController />", "<deliveryController> ddc02.obrotro.test </deliveryController>");
+            read = service.LoadConfiguration(new MemoryStream(Encoding.UTF8.GetBytes(padded)));
+            Assert.Equal("12345678", read.SupportCase);
+            Assert.Equal("ddc02.obrotro.test", read.DeliveryController);
+        }
+
+        [Fact]
+        public void AGeneratorKeepsTheRuleSetVersionItWasLoadedFor()
+        {
+            EnvironmentValidationResult validation = Validate(Vda("7.15.4000.653", "Windows Server 2016 Standard", "10.0.14393"));
+            ComplianceReportGenerator generator = ComplianceReportGenerator.Load(XmlReader.Create(new StringReader(Matrix.Replace("matrixSet version='1.4'", "matrixSet version='1.2'"))), "1.2");
+            ComplianceReportGenerator.Load(XmlReader.Create(new StringReader(Matrix)), "1.4");
+            InstanceComplianceReport report = generator.GenerateComplianceReport(validation).GetInstanceComplianceReports().Single();
+            Assert.Equal(ComplianceStatus.NonCompliant, report.Status);
+            Assert.Null(report.RequiredPackages);
         }
 
         [Fact]

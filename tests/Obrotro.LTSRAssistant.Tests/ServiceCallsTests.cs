@@ -69,6 +69,16 @@ namespace Obrotro.LTSRAssistant.Tests
         }
 
         [Fact]
+        public void JoiningTheWorkerWhileItScansEnds()
+        {
+            LTSRAssistantService service = TestService.Initialize();
+            var scan = (AsyncComplianceScanResult)service.BeginScan(TestService.SiteScan("joined"), null, null);
+            Assert.True(scan.JoinWorkerThread(60000));
+            service.EndScan(scan);
+            Assert.False(scan.AbnormalTermination);
+        }
+
+        [Fact]
         public void ClearStateAndShutdownRemoveTheScansFiles()
         {
             LTSRAssistantService service = TestService.Initialize();
