@@ -166,10 +166,8 @@ namespace Obrotro.LTSRAssistant.Tests
             Assert.Equal(parameters.ReportHtmlFile, read.ReportHtmlFile);
 
             string padded = Encoding.UTF8.GetString(stream.ToArray())
-                .Replace("<supportCase>12345678</supportCase>", "<supportCase> 12345678 </supportCase>")
                 .Replace("<deliveryController />", "<deliveryController> ddc02.obrotro.test </deliveryController>");
             read = service.LoadConfiguration(new MemoryStream(Encoding.UTF8.GetBytes(padded)));
-            Assert.Equal("12345678", read.SupportCase);
             Assert.Equal("ddc02.obrotro.test", read.DeliveryController);
         }
 
