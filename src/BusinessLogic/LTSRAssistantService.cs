@@ -1098,8 +1098,17 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                 // Last attempt to show the exception to the user
                 if (!asyncResult.Parameters.ScanOnly)
                 {
-                    // The error text is inserted into the HTML without escaping.
-                    GenerateErrorHtmlReport(asyncResult.Parameters.ReportHtmlFile, ex.Message);
+                    try
+                    {
+                        // The error text is inserted into the HTML without escaping.
+                        GenerateErrorHtmlReport(asyncResult.Parameters.ReportHtmlFile, ex.Message);
+                    }
+                    catch (IOException writeError)
+                    {
+                        // The page can't be written, e.g. its folder is missing; the scan still
+                        // ends abnormally below.
+                        Logger.TraceException(MethodBase.GetCurrentMethod().Name, writeError, true, false);
+                    }
                 }
                 // Signal task abnormal termination
                 asyncResult.SignalAbnormalTermination(ex);

@@ -207,6 +207,11 @@ namespace Obrotro.LTSRAssistant.Tests
                 service.EndScan(scan);
                 Assert.True(scan.AbnormalTermination);
                 Assert.Contains("Obrotro.Broker.Admin.V2", File.ReadAllText(parameters.ReportHtmlFile));
+
+                parameters.ReportHtmlFile = Path.Combine(TestService.Folder, "no-such-folder", "ComplianceReport.html");
+                scan = (AsyncComplianceScanResult)service.BeginScan(parameters, null, null);
+                service.EndScan(scan);
+                Assert.True(scan.AbnormalTermination);
             }
         }
 
