@@ -969,8 +969,8 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                                     {
                                         using (XmlWriter writer = XmlWriter.Create(parameters.ScanXmlFile))
                                         {
-                                            CtxEnvironmentScanResultWriter xmlEnvufaceWriter = new CtxEnvironmentScanResultWriter(writer);
-                                            xmlEnvufaceWriter.Write(environment, null);
+                                            CtxEnvironmentScanResultWriter scanResultWriter = new CtxEnvironmentScanResultWriter(writer);
+                                            scanResultWriter.Write(environment, null);
                                         }
                                     }
                                     else
@@ -1042,8 +1042,8 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                                     {
                                         using (XmlWriter writer = XmlWriter.Create(parameters.ScanXmlFile))
                                         {
-                                            CtxEnvironmentScanResultWriter xmlEnvufaceWriter = new CtxEnvironmentScanResultWriter(writer);
-                                            xmlEnvufaceWriter.Write(environment, null);
+                                            CtxEnvironmentScanResultWriter scanResultWriter = new CtxEnvironmentScanResultWriter(writer);
+                                            scanResultWriter.Write(environment, null);
                                         }
                                     }
                                     else
@@ -1077,8 +1077,8 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                         settings.ValidationType = ValidationType.Schema;
                         using (XmlReader readCustomerData = XmlReader.Create(parameters.ScanXmlFile, settings))
                         {
-                            CtxEnvironmentScanResultReader envufaceReader = new CtxEnvironmentScanResultReader(readCustomerData);
-                            environment = envufaceReader.Read();
+                            CtxEnvironmentScanResultReader scanResultReader = new CtxEnvironmentScanResultReader(readCustomerData);
+                            environment = scanResultReader.Read();
                         }
                     }
 
