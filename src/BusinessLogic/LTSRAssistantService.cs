@@ -1544,9 +1544,9 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                 FileMode fileMode = overwrite ? FileMode.Create : FileMode.CreateNew;
                 using (XmlReader cumulativeUpdateMatrixXmlReader = CUMatrixXmlReaderFactory.Create())
                 {
-                    using (XmlReader readCustomerData = XmlReader.Create(cumulativeUpdateMatrixXmlReader, settings))
+                    using (XmlReader matrixReader = XmlReader.Create(cumulativeUpdateMatrixXmlReader, settings))
                     {
-                        var reportGenFactory = ComplianceReportGenerator.Load(readCustomerData, mRuleSetVersion);
+                        var reportGenFactory = ComplianceReportGenerator.Load(matrixReader, mRuleSetVersion);
                         EnvironmentComplianceReport complianceReport =
                             reportGenFactory.GenerateComplianceReport(environmentValidationResult);
 
