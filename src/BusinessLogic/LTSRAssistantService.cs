@@ -1716,31 +1716,28 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
         public string SetDeliveryControllerConfiguredPort(string address)
         {
             Logger.TraceEntryExit(System.Reflection.MethodBase.GetCurrentMethod().Name, "entered");
-            string port;
 
-            var output1 = "";
-            var output2 = "";
+            var vdaRegisterAddress = "";
+            var sdkAdminAddress = "";
 
             // The two ref outputs come back in order: first the VDA registration address, then the
             // SDK admin address. Both are stored before they are checked, so the properties can
             // hold one empty value even when this method throws.
-            DDCConnectionTester.QueryDDCAddressWithPort(address, ref output1, ref output2);
+            DDCConnectionTester.QueryDDCAddressWithPort(address, ref vdaRegisterAddress, ref sdkAdminAddress);
 
-            VDARegisterAddress = output1;
-            SDKAdminAddress = output2;
+            VDARegisterAddress = vdaRegisterAddress;
+            SDKAdminAddress = sdkAdminAddress;
 
             Logger.TraceVerbose("HostAddress", address);
-            Logger.TraceMsgNoSrc("VDARegisterAddress: {0}", output1);
-            Logger.TraceMsgNoSrc("SDKAdminAddress: {0}", output2);
+            Logger.TraceMsgNoSrc("VDARegisterAddress: {0}", vdaRegisterAddress);
+            Logger.TraceMsgNoSrc("SDKAdminAddress: {0}", sdkAdminAddress);
             if (string.IsNullOrEmpty(VDARegisterAddress) || string.IsNullOrEmpty(SDKAdminAddress))
             {
                 throw new GenericLTSRAssistantException("SDK or VDA Port can not be retrieved");
             }
 
-            port = output1;
-
-            Logger.TraceEntryExit(System.Reflection.MethodBase.GetCurrentMethod().Name, "exiting, returning {0}", port);
-            return port;
+            Logger.TraceEntryExit(System.Reflection.MethodBase.GetCurrentMethod().Name, "exiting, returning {0}", vdaRegisterAddress);
+            return vdaRegisterAddress;
         }
 
         /// <summary>
