@@ -100,14 +100,14 @@ namespace Obrotro.LTSRAssistant.BusinessLogic.Tasks
             
             parameters.DeliveryController = mControllerAddress;
 
-            foreach (KeyValuePair<MachineType, List<string>> type in mMachinesToScan)
+            foreach (KeyValuePair<MachineType, List<string>> pair in mMachinesToScan)
             {
-                parameters.AddMachines(type.Key, type.Value);
+                parameters.AddMachines(pair.Key, pair.Value);
             }
 
             foreach (KeyValuePair<string, PSCredential> credential in mXenServerMachines) 
             {
-                parameters.AddXenServerMachine(new KeyValuePair<string, PSCredential>(credential.Key, credential.Value));
+                parameters.AddXenServerMachine(credential);
 	        }
 
 	        // AsyncResult stays null until Run is called. The callback and user state go to the
