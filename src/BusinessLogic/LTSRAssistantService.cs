@@ -813,8 +813,7 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
                             // Ignore.
                             break;
                         case ScannerState.Running:
-                            string message = string.Format(Message.ProgressMessage_ScanRunning, scanner.HostNameOrIpv4Address);
-                            pendingOperation.ProgressMessage = message;
+                            pendingOperation.ProgressMessage = string.Format(Message.ProgressMessage_ScanRunning, scanner.HostNameOrIpv4Address);
                             break;
                         case ScannerState.Completed:
                             pendingOperation.IncrementProgressValue();
