@@ -47,7 +47,7 @@ namespace Obrotro.LTSRAssistant.BusinessLogic
         public static string mRuleSetVersion = null;
         #endregion
 
-        #region Private Variables. Lock _instanceLock before accessing.
+        #region Private Variables. Lock mInstanceLock before accessing.
         private readonly object mInstanceLock = new object();
         private AsyncComplianceScanResult mPendingOperation;
         private string mAssemblyName = string.Empty;
