@@ -144,14 +144,14 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                 return true;
             }
 
-            Component release = obj as Component;
+            Component other = obj as Component;
 
             // if not a valid cast, then object were no equals
-            if (release == null)
+            if (other == null)
                 return false;
 
             // then just leverage the other compare function
-            return Equals(release);
+            return Equals(other);
         }
 
 

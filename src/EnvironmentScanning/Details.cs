@@ -73,27 +73,27 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                 // These locals are shared across loop iterations; TryGetValue sets a missing key
                 // to null, so a host lacking a key gets null, not the previous host's value.
                 string hostOs = string.Empty, hostOsVer = string.Empty, hostApiVersion = string.Empty, hostName = string.Empty, hostIpAddr = string.Empty;
-                foreach(XenAPI.XenRef<XenAPI.Host> temp in xenHosts)
+                foreach(XenAPI.XenRef<XenAPI.Host> hostRef in xenHosts)
                 {
-                    XenAPI.Host myHostObj = XenAPI.Host.get_record(mySession, temp.opaque_ref);
-                    Dictionary<string, string> version = myHostObj.software_version;
+                    XenAPI.Host myHostObj = XenAPI.Host.get_record(mySession, hostRef.opaque_ref);
+                    Dictionary<string, string> softwareVersion = myHostObj.software_version;
                     hostIpAddr = myHostObj.address;
                     hostName = myHostObj.hostname;
-                    version.TryGetValue("product_version", out hostApiVersion);
-                    version.TryGetValue("platform_name", out hostOs);
-                    version.TryGetValue("platform_version", out hostOsVer);
+                    softwareVersion.TryGetValue("product_version", out hostApiVersion);
+                    softwareVersion.TryGetValue("platform_name", out hostOs);
+                    softwareVersion.TryGetValue("platform_version", out hostOsVer);
                     Version myVer;
                     // If parsing fails, myVer is left null and the instance is still added without
                     // a component version.
                     CtxVersion.TryParse(hostApiVersion, out myVer);
-                    Machine m = new Machine { HostName = hostName,
+                    Machine machine = new Machine { HostName = hostName,
                                                 Ipv4Address = hostIpAddr,
                                                 OSName = hostOs,
                                                 OSVersion = hostOsVer
                     };
-                    Component c = new Component { ProductID = this.ProductType, ComponentID = ComponentType.XenServer };
-                    Instance i = new Instance { HostMachine = m, HostComponent = c, ComponentVersion = myVer };
-                    mEnvironment.InstanceList.Add(i);
+                    Component component = new Component { ProductID = this.ProductType, ComponentID = ComponentType.XenServer };
+                    Instance instance = new Instance { HostMachine = machine, HostComponent = component, ComponentVersion = myVer };
+                    mEnvironment.InstanceList.Add(instance);
                 }
                 myXsTester.DisconnectXenServer();
             }
@@ -304,10 +304,10 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                 SiteEnvironment workingEnv = (SiteEnvironment)this.mEnvironmentHolder.Value;
 
                 // Start all the scans asynchronously
-                foreach (Instance delCtlList in workingEnv.InstanceList)
+                foreach (Instance controllerInstance in workingEnv.InstanceList)
                 {
                     RemoteMachineScanner remoteScanner = new RemoteMachineScanner(ProductType.DeliveryController,
-                            delCtlList.HostMachine.HostName, this.mUseSSL
+                            controllerInstance.HostMachine.HostName, this.mUseSSL
                         );
 
                     scans.Add(remoteScanner.Scan());
@@ -573,13 +573,13 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
         {
             // In .Net 3.5 all we can do is create a thread and return an IAsyncResult instead of
             // calling the BeginsInvoke type pattern
-            Thread mWorker = new Thread(AsyncOperation);
+            Thread worker = new Thread(AsyncOperation);
             // The scanner is the async state, matching how Run() recovers scanners through
             // AsyncState.
-            DDCScanAsyncResult asyncResult = new DDCScanAsyncResult(this, mWorker);
+            DDCScanAsyncResult asyncResult = new DDCScanAsyncResult(this, worker);
             // The thread is a foreground thread by default, so an unfinished scan keeps the
             // process alive until it returns.
-            mWorker.Start(asyncResult);
+            worker.Start(asyncResult);
 
             return asyncResult;
         }

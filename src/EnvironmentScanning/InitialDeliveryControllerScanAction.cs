@@ -165,16 +165,16 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                 // the error list at the same time.
                 lock (mInstanceLock)
                 {
-                    ScanErrorRecord intErrorRecord = new ScanErrorRecord(errorRecord);
+                    ScanErrorRecord scanErrorRecord = new ScanErrorRecord(errorRecord);
                     Instance instance = new Instance(
                         mControllerAddress,
                         ProductType,
-                        intErrorRecord.ErrorMessage);
+                        scanErrorRecord.ErrorMessage);
 
                     // The error is also recorded as an Instance under the controller address, so
                     // the report shows which controller failed.
                     mEnvironmentHolder.AddInstance(instance);
-                    mErrorList.Add(intErrorRecord);
+                    mErrorList.Add(scanErrorRecord);
                 }
             }
 

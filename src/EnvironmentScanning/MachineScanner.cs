@@ -200,10 +200,10 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
 
                         // The hashtable is wrapped in a one-element object array, so the remote
                         // script gets a single positional argument holding both caller values.
-                        Hashtable params1 = new Hashtable();
-                        params1.Add("CallerComputerName", this.HostNameOrIpv4Address);
-                        params1.Add("CallerProductID", this.ProductType);
-                        object[] arguments = { params1 };
+                        Hashtable scriptParameters = new Hashtable();
+                        scriptParameters.Add("CallerComputerName", this.HostNameOrIpv4Address);
+                        scriptParameters.Add("CallerProductID", this.ProductType);
+                        object[] arguments = { scriptParameters };
 
                         // Builds the pipeline lazily: one Invoke-Command against the target, using
                         // Kerberos authentication and the temporary script file.
@@ -331,7 +331,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                     string[] rmComputerIPv4Address = PSHelper.GetValueAsStringArray(psObject, "ComputerIPAddress");
                     string rmOsName = PSHelper.GetSingleValue(psObject, "OSName");
                     string rmOSVersion = PSHelper.GetSingleValue(psObject, "OSVersion");
-                    string component = PSHelper.GetSingleValue(psObject, "LTSRComponent");
+                    string componentName = PSHelper.GetSingleValue(psObject, "LTSRComponent");
 
                     Machine machine = new Machine();
                     // Builds the fully qualified name when a domain is reported. Example: "ddc01"
@@ -343,8 +343,8 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                     machine.OSName = rmOsName;
                     machine.OSVersion = rmOSVersion;
 
-                    Component comp = null;
-                    if (!this.StringToComponent(component, ref comp))
+                    Component component = null;
+                    if (!this.StringToComponent(componentName, ref component))
                     {
                         // An unmapped component name throws inside the pipeline callback, and no
                         // instance is added for that output object.
@@ -353,11 +353,11 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
 
                     Instance instance = new Instance();
                     instance.HostMachine = machine;
-                    instance.HostComponent = comp;
+                    instance.HostComponent = component;
                     instance.ComponentVersion = version;
                     this.mEnvironment.InstanceList.Add(instance);
 
-                    Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "{0} - {1} : {2}, OS - {3}", comp.ComponentID, machine.HostName, version, machine.OSVersion);
+                    Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "{0} - {1} : {2}, OS - {3}", component.ComponentID, machine.HostName, version, machine.OSVersion);
                 }
             }
         }

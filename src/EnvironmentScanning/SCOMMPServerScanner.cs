@@ -156,10 +156,8 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                 string hostName = PSHelper.GetSingleValue(psObject, "ComputerName");
                 string domainName = PSHelper.GetSingleValue(psObject, "ComputerDomain");
                 var ipAddresses = PSHelper.GetValueAsStringArray(psObject, "ComputerIPAddress");
-                // The script's OSName value goes into the osBuild variable and its OSVersion value
-                // into osName; each is stored back under its own property.
-                string osBuild = PSHelper.GetSingleValue(psObject, "OSName");
-                string osName = PSHelper.GetSingleValue(psObject, "OSVersion");
+                string osName = PSHelper.GetSingleValue(psObject, "OSName");
+                string osVersion = PSHelper.GetSingleValue(psObject, "OSVersion");
 
                 // Versions that fail to parse are passed on, and the report shows an empty version
                 // for them.
@@ -182,8 +180,8 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                 {
                     HostName = fullMachineName,
                     Ipv4Address = (ipAddresses != null && ipAddresses.Length > 0) ? ipAddresses[0] : "",
-                    OSName = osBuild,
-                    OSVersion = osName
+                    OSName = osName,
+                    OSVersion = osVersion
                 };
 
                 AddSingleEnvInstance("SCOMMPXSVersion", machine, xsOmmpVersion);

@@ -48,9 +48,9 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                 foreach (KeyValuePair<string, PSCredential> pair in xenServerMachines)
                 {
                     // Each host is scanned with its own credential, not through the factory.
-                    XenServerScanner xd = new XenServerScanner(pair.Key, pair.Value);
-                    xd.ScannerStateChangedEvent += scannerStateChangedEventHandler;
-                    ar = xd.Scan();
+                    XenServerScanner xenServerScanner = new XenServerScanner(pair.Key, pair.Value);
+                    xenServerScanner.ScannerStateChangedEvent += scannerStateChangedEventHandler;
+                    ar = xenServerScanner.Scan();
                     arList.Add(ar);
                 }
             }

@@ -29,7 +29,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
         /// <summary>
         /// Holds the number of records fetched in the current call. To be used to determine
         /// whether or not to run the scanner scipt again, as the current script fetches only
-        /// MaxRecountCountToFetch at a time.
+        /// MaxRecordCountToFetch at a time.
         /// </summary>
         private int mVdaFound;
 
@@ -37,7 +37,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
         /// Page size for each Get-BrokerMachine call; the skip offset grows by this amount after
         /// every page.
         /// </summary>
-        private const int MaxRecountCountToFetch = 1000;
+        private const int MaxRecordCountToFetch = 1000;
 
         /// <summary>
         /// Constructor to Initialize Scanner with the machine IP address to be scanned.
@@ -99,7 +99,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                     Init();
 
                     // Create script block to execute
-                    // Each time we fetch MaxRecountCountToFetch only and the value of skip count is incremented 
+                    // Each time we fetch MaxRecordCountToFetch only and the value of skip count is incremented 
                     // by that much. This is to bypass the failure that happens for fetching large number of records in server 
                     // and the server proactively drops the connection.
 
@@ -112,11 +112,11 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                             "Get-BrokerMachine -AdminAddress {0} -MaxRecordCount {1} -Skip {2} | " +
                             "Select DNSName, AgentVersion, OSType, OSVersion, IPAddress, " +
                             "RegistrationState, SessionSupport, InMaintenanceMode",
-                            this.HostNameOrIpv4Address, MaxRecountCountToFetch, mSkipCount);
+                            this.HostNameOrIpv4Address, MaxRecordCountToFetch, mSkipCount);
                         Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "Command: " + psCommand);
                         ps.AddCommand("Get-BrokerMachine")
                             .AddParameter("AdminAddress", this.HostNameOrIpv4Address)
-                            .AddParameter("MaxRecordCount", MaxRecountCountToFetch)
+                            .AddParameter("MaxRecordCount", MaxRecordCountToFetch)
                             .AddParameter("Skip", mSkipCount)
                             .AddCommand("Select-Object")
                             .AddParameter("Property", new[] { "DNSName", "AgentVersion", "OSType", "OSVersion", "IPAddress",
@@ -144,7 +144,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                         mPSCommand.EndRunAsync(PSAsyncResult);
 
                         // Toggle to next iteration by skipping number to be previously fetched.
-                        Interlocked.Add(ref mSkipCount, MaxRecountCountToFetch);
+                        Interlocked.Add(ref mSkipCount, MaxRecordCountToFetch);
 
                         Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "Vda Found in this run: {0}", mVdaFound);
                     
@@ -213,7 +213,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
 
                     var registrationState = GetSingleValue(psObject, "RegistrationState");
                     var sessionSupport = GetSingleValue(psObject, "SessionSupport");
-                    var IsInMaintentance = GetSingleValue(psObject, "InMaintenanceMode");
+                    var inMaintenanceMode = GetSingleValue(psObject, "InMaintenanceMode");
 
                     ComponentType vdaType;
                     // Order matters: a Linux match wins over multi-session, and multi-session wins
@@ -253,12 +253,12 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
                     // value is stored unchanged.
                     instance.AddExtraInfo("RegistrationState", registrationState);
                     instance.AddExtraInfo("SessionSupport", sessionSupport);
-                    instance.AddExtraInfo("InMaintenanceMode", IsInMaintentance);
+                    instance.AddExtraInfo("InMaintenanceMode", inMaintenanceMode);
 
                     this.mEnvironment.InstanceList.Add(instance);
                     Logger.TraceVerbose(MethodBase.GetCurrentMethod().Name, "{0} - {1} : {2}, OS - {3} {4} {5} {6}", 
                         component.ComponentID, machine.HostName, agentVersion, machine.OSVersion, 
-                        registrationState, sessionSupport, IsInMaintentance);
+                        registrationState, sessionSupport, inMaintenanceMode);
                 }
             }
         }
