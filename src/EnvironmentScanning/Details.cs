@@ -294,7 +294,6 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
             try
             {
                 // Locals
-                ScannerFactory sf = new ScannerFactory();
                 List<IAsyncResult> scans = new List<IAsyncResult>();
 
                 // Method Body
@@ -486,7 +485,7 @@ namespace Obrotro.LTSRAssistant.EnvironmentScanning
 
 
                 // Create the Ctx Environment Holder object.
-                CtxEnvironmentHolder envHolder = new CtxEnvironmentHolder((SiteEnvironment)this.mEnvironment);
+                CtxEnvironmentHolder envHolder = new CtxEnvironmentHolder(this.mEnvironment);
 
                 // Invoke the Initial Delivery Controller Scan to populate the Site Name and Controller List
                 using (InitialDeliveryControllerScanAction initialScan = new InitialDeliveryControllerScanAction(this.ProductType, this.HostNameOrIpv4Address, envHolder))
