@@ -49,10 +49,10 @@ namespace Obrotro.LTSRAssistant.Utilities
                             case CtxProcessorArchitecture.AMD64:
                             {
 
-                                // 0x80000002 is the predefined HKEY_LOCAL_MACHINE handle. On AMD64
+                                // The predefined HKEY_LOCAL_MACHINE handle is the root. On AMD64
                                 // the 32-bit registry view under Wow6432Node is opened through the
                                 // native API.
-                                var hiveMachine = new IntPtr(0x80000002);
+                                var hiveMachine = new IntPtr((long)ReservedRegistryHandles.HKEY_LOCAL_MACHINE);
 
                                 IntPtr key;
                                 if (NativeMethods.RegOpenKeyEx(hiveMachine, REGISTRY_KEY_FOR_VC_REDIST_X64 + architecture, 0, KEY_READ, out key) == 0)
