@@ -361,7 +361,6 @@ namespace Obrotro.LTSRAssistant.Utilities
         public string RunScalar(Action<PowerShell> scriptBuilderAction, out string errorMsg)
         {
             string result = string.Empty;
-            List<string> paramList = new List<string>();
             Collection<PSObject> returnValue = Run(scriptBuilderAction, out errorMsg);
             if (returnValue != null)
             {

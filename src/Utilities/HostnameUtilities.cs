@@ -139,7 +139,7 @@ namespace Obrotro.LTSRAssistant.Utilities
                 {
                     // Going through UInt16 limits the port to 0 to 65535, so "70000" overflows and
                     // "-1" is rejected; port 0 is accepted.
-                    port = (Int32)Convert.ToUInt16(hostAndPortMatch.Groups[2].Value, 10);
+                    port = Convert.ToUInt16(hostAndPortMatch.Groups[2].Value, 10);
                     // The host is assigned only after the port parses, so on a port error host
                     // stays null.
                     host = hostAndPortMatch.Groups[1].Value;
