@@ -388,8 +388,8 @@ namespace Obrotro.LTSRAssistant.Utilities
         {
             // This blocks until the pipeline ends. Output reaches the caller only through
             // OnDataAdded, and errors only through OnError.
-            IAsyncResult MyAsyncResult = BeginRunAsync(script, parameters);
-            EndRunAsync(MyAsyncResult);
+            IAsyncResult asyncResult = BeginRunAsync(script, parameters);
+            EndRunAsync(asyncResult);
         }
 
         public IAsyncResult BeginRunAsync(string script, List<string> parameters)
@@ -502,8 +502,8 @@ namespace Obrotro.LTSRAssistant.Utilities
             // The event is copied to a local first, so a handler removed on another thread between
             // the check and the call cannot cause a null call. This runs on a pipeline thread, so
             // handlers must be thread safe.
-            DataAddedDelegate TraceDataAdded = OnDataAdded;
-            if (TraceDataAdded != null)
+            DataAddedDelegate dataAddedHandler = OnDataAdded;
+            if (dataAddedHandler != null)
             {
                 PSDataCollection<PSObject> outputCollection = sender as PSDataCollection<PSObject>;
                 if (outputCollection != null && e != null)
@@ -511,7 +511,7 @@ namespace Obrotro.LTSRAssistant.Utilities
                     // e.Index is the position of the item just added, so each object is published
                     // once, in order.
                     PSObject outputItem = outputCollection[e.Index];
-                    TraceDataAdded(outputItem);
+                    dataAddedHandler(outputItem);
                 }
             }
             else
@@ -530,14 +530,14 @@ namespace Obrotro.LTSRAssistant.Utilities
         private void RunAsyncErrorAdded(object sender, DataAddedEventArgs e)
         {
             Logger.TraceEntryExit(MethodBase.GetCurrentMethod().Name, "Entry");
-            ErrorAddedDelegate TraceErrorAdd = OnError;
-            if (TraceErrorAdd != null)
+            ErrorAddedDelegate errorAddedHandler = OnError;
+            if (errorAddedHandler != null)
             {
                 PSDataCollection<ErrorRecord> outputCollection = sender as PSDataCollection<ErrorRecord>;
                 if (outputCollection != null && e != null)
                 {
                     ErrorRecord errorRecord = outputCollection[e.Index];
-                    TraceErrorAdd(errorRecord);
+                    errorAddedHandler(errorRecord);
                 }
             }
             else
@@ -556,10 +556,10 @@ namespace Obrotro.LTSRAssistant.Utilities
             Logger.TraceEntryExit(MethodBase.GetCurrentMethod().Name, "Entry");
             // The completion event is raised from the pipeline's completion callback, not from
             // EndRunAsync.
-            TaskCompletionDelegate TaskCompletionEvent = OnCompletion;
-            if (TaskCompletionEvent != null)
+            TaskCompletionDelegate completionHandler = OnCompletion;
+            if (completionHandler != null)
             {
-                TaskCompletionEvent();
+                completionHandler();
             }
             else
             {
