@@ -18,40 +18,40 @@ namespace Obrotro.LTSRAssistant.Utilities.CtxEH
 
         public CCtxExceptionHandlerLibrary()
         {
-            string dllPath;
+            string dllName;
             // The file name depends on the OS bitness. GetLibraryDirectory checks for the same
             // name.
             if (CommonUtils.Is64BitOperatingSystem())
             {
-                dllPath = "CCtxExceptionHandler64.dll";
+                dllName = "CCtxExceptionHandler64.dll";
             }
             else
             {
-                dllPath = "CCtxExceptionHandler.dll";
+                dllName = "CCtxExceptionHandler.dll";
             }
 
             // The module is loaded by full path from the registered folder only, never through
             // the DLL search order; without a registered folder nothing is loaded.
             DirectoryInfo libDir = GetLibraryDirectory();
-            mModuleHandle = libDir == null ? IntPtr.Zero : NativeMethods.LoadLibrary(Path.Combine(libDir.FullName, dllPath));
+            mModuleHandle = libDir == null ? IntPtr.Zero : NativeMethods.LoadLibrary(Path.Combine(libDir.FullName, dllName));
 
             if (mModuleHandle == IntPtr.Zero)
             {
                 // The error code is read straight away, before any other call can replace it.
                 int lastErr = Marshal.GetLastWin32Error();
-                throw new DllFailedToLoadException(dllPath, lastErr);
+                throw new DllFailedToLoadException(dllName, lastErr);
             }
 
             string procName = "EnableExceptionHandler";
 
-            IntPtr procAddr;
+            IntPtr procAddrEnableExceptionHandler;
 
             /*
             * EnableExceptionHandler
             */
-            procAddr = NativeMethods.GetProcAddress(mModuleHandle, procName);
+            procAddrEnableExceptionHandler = NativeMethods.GetProcAddress(mModuleHandle, procName);
 
-            if (procAddr == IntPtr.Zero)
+            if (procAddrEnableExceptionHandler == IntPtr.Zero)
             {
                 int lastErr = Marshal.GetLastWin32Error();
                 throw new FailedToGetProcAddressException(procName, lastErr);
@@ -88,7 +88,7 @@ namespace Obrotro.LTSRAssistant.Utilities.CtxEH
              */
             fnEnableExceptionHandlerDelegate =
                 (EnableExceptionHandlerDelegate)
-                Marshal.GetDelegateForFunctionPointer(procAddr, typeof(EnableExceptionHandlerDelegate));
+                Marshal.GetDelegateForFunctionPointer(procAddrEnableExceptionHandler, typeof(EnableExceptionHandlerDelegate));
 
             fnCreateDumpDelegate =
                 (CreateDumpDelegate)
