@@ -77,9 +77,9 @@ namespace Obrotro.LTSRAssistant.Utilities
                         {
                             if(!(result is null))
                             {
-                                string resultObj = result.ToString();
-                                Logger.TraceVerbose(MethodInfo.GetCurrentMethod().Name, "Port Found: {0}", resultObj);
-                                dataList.Add(resultObj);
+                                string portText = result.ToString();
+                                Logger.TraceVerbose(MethodInfo.GetCurrentMethod().Name, "Port Found: {0}", portText);
+                                dataList.Add(portText);
                             }
                         }
 
@@ -150,7 +150,7 @@ namespace Obrotro.LTSRAssistant.Utilities
             // and a literal "0", both give 0 and are rejected. Negative or out-of-range numbers
             // still pass.
             int actualPort = 80;
-            string convertedAdminHostPort = "";
+            string hostPortAddress = "";
             Int32.TryParse(portStr, out actualPort);
             if(actualPort == 0)
             {
@@ -159,9 +159,9 @@ namespace Obrotro.LTSRAssistant.Utilities
             }
             // The original port text is used, not the parsed number. For example, "host1" with
             // "8080" gives "host1:8080".
-            convertedAdminHostPort = String.Format("{0}:{1}", actualHost, portStr);
-            Logger.TraceVerbose(MethodInfo.GetCurrentMethod().Name, "Change address to " + convertedAdminHostPort);
-            return convertedAdminHostPort;
+            hostPortAddress = String.Format("{0}:{1}", actualHost, portStr);
+            Logger.TraceVerbose(MethodInfo.GetCurrentMethod().Name, "Change address to " + hostPortAddress);
+            return hostPortAddress;
         }
 
         /// <summary>
@@ -391,12 +391,12 @@ namespace Obrotro.LTSRAssistant.Utilities
 
                 case ParseAction.Delimit:
                     {
-                        string[] p = stringToParse.Split(delimiters);
-                        for (i = 0; i < p.Length - 1; i++)
+                        string[] parts = stringToParse.Split(delimiters);
+                        for (i = 0; i < parts.Length - 1; i++)
                         {
-                            parsedString = parsedString + p[i] + delimiter;
+                            parsedString = parsedString + parts[i] + delimiter;
                         }
-                        parsedString = parsedString + p[i];
+                        parsedString = parsedString + parts[i];
                         break;
                     }
 
