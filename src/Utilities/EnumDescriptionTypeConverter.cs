@@ -50,10 +50,10 @@ namespace Obrotro.LTSRAssistant.Utilities
                             // The Description text is first treated as a resource key in the
                             // message resources. When no resource is found it is shown as written,
                             // so either a key or literal text works.
-                            string tmp = Message.ResourceManager.GetString(attributes[0].Description);
-                            if (!string.IsNullOrEmpty(tmp))
+                            string resourceText = Message.ResourceManager.GetString(attributes[0].Description);
+                            if (!string.IsNullOrEmpty(resourceText))
                             {
-                                display = tmp;
+                                display = resourceText;
                             }
                             else
                             {

@@ -38,9 +38,9 @@ namespace Obrotro.LTSRAssistant.Utilities
             List<TDest> target = new List<TDest>(source.Count());
             foreach (var item in source)
             {
-                var version = func(item);
-                if (version != null)
-                    target.Add(version);
+                var transformed = func(item);
+                if (transformed != null)
+                    target.Add(transformed);
             }
             return target;
         }
