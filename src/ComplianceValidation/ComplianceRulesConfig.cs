@@ -400,11 +400,11 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
             }
         }
 
-        private string ParseRuleSetVersion(string p)
+        private string ParseRuleSetVersion(string version)
         {
             // The anchored pattern allows at most one match. Its group holds the version without
             // the surrounding whitespace, so " 2.0 " returns "2.0".
-            MatchCollection matches = mRuleSetVersionRegex.Matches(p);
+            MatchCollection matches = mRuleSetVersionRegex.Matches(version);
             if (matches.Count == 1)
             {
                 Match m = matches[0];
@@ -414,7 +414,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
                 }
             }
 
-            throw new ArgumentException(string.Format(LTSRAssistant.Messages.Message.Exception_BadArgument, "string", p));
+            throw new ArgumentException(string.Format(LTSRAssistant.Messages.Message.Exception_BadArgument, "string", version));
         }
 
         private static Version GetVersionFromElement(XElement versionElement)

@@ -259,9 +259,9 @@ namespace Obrotro.LTSRAssistant.Reporting
             }
         }
 
-        private string ParseXmlVersion(string p)
+        private string ParseXmlVersion(string version)
         {
-            var matches = mXmlVersionRegex.Matches(p);
+            var matches = mXmlVersionRegex.Matches(version);
             // The anchored regex yields one match with one capture for valid input; anything else
             // becomes an ArgumentException naming the value.
             if (matches.Count == 1)
@@ -273,7 +273,7 @@ namespace Obrotro.LTSRAssistant.Reporting
                 }
             }
 
-            throw new ArgumentException(String.Format(Message.Exception_BadArgument, "string", p));
+            throw new ArgumentException(String.Format(Message.Exception_BadArgument, "string", version));
         }
 
         private static Version GetVersionFromElement(XElement versionElement)
