@@ -38,7 +38,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
         public static ValidationEngineFactory Load(XmlReader xmlReader, string ruleSetVersion)
         {
             Logger.TraceEntryExit(MethodInfo.GetCurrentMethod().Name, "Entry");
-            ValidationEngineFactory engine = null;
+            ValidationEngineFactory factory = null;
             if (xmlReader != null)
             {
                 try
@@ -58,7 +58,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
                             Logger.TraceErr(MethodInfo.GetCurrentMethod().Name, "Compliance rule set with version {0} not found", ruleSetVersion);
                             return null;
                         }
-                        engine = new ValidationEngineFactory(ComplianceRulesConfiguration.Load(ruleSetElements.ElementAt(0).CreateReader()));
+                        factory = new ValidationEngineFactory(ComplianceRulesConfiguration.Load(ruleSetElements.ElementAt(0).CreateReader()));
                     }
                 }
                 catch (Exception exception)
@@ -75,7 +75,7 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
                 throw new IOException(String.Format(Message.Exception_ComplianceRuleSetFailedLoad, ruleSetVersion));
             }
 
-            return engine;
+            return factory;
         }
 
         /// <summary>

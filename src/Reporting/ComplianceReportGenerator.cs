@@ -34,7 +34,7 @@ namespace Obrotro.LTSRAssistant.Reporting
         {
             Logger.TraceEntryExit(MethodBase.GetCurrentMethod().Name, "Entry");
 
-            ComplianceReportGenerator complianceReport = null;
+            ComplianceReportGenerator generator = null;
             if (xmlReader != null)
             {
                 try
@@ -53,8 +53,8 @@ namespace Obrotro.LTSRAssistant.Reporting
                     
                     // The matched matrixSet is re-read as its own document, so its element becomes
                     // the root that CumulativeUpdateMatrixConfiguration.Load expects.
-                    complianceReport = new ComplianceReportGenerator(CumulativeUpdateMatrixConfiguration.Load(matrixSetElements.ElementAt(0).CreateReader()));
-                    complianceReport.mRuleSetVersion = ruleSetVersion;
+                    generator = new ComplianceReportGenerator(CumulativeUpdateMatrixConfiguration.Load(matrixSetElements.ElementAt(0).CreateReader()));
+                    generator.mRuleSetVersion = ruleSetVersion;
                 }
                 catch (Exception ex)
                 {
@@ -69,7 +69,7 @@ namespace Obrotro.LTSRAssistant.Reporting
                 throw new ArgumentException(Message.Exception_CUMatrixXmlReaderNull, "xmlReaderCUMatrix");
             }
 
-            return complianceReport;
+            return generator;
         }
 
         /// <summary>
