@@ -70,13 +70,11 @@ namespace Obrotro.LTSRAssistant.ComplianceValidation
                 if (root.Attribute("createdOn") != null)
                 {
                     // When createdOn or modifiedOn is absent, the time stays at DateTime.MinValue.
-                    DateTime tempCreationTime = DateTimeUtils.Parse(root.Attribute("createdOn").Value);
-                    config.RuleSetCreationTime = tempCreationTime;
+                    config.RuleSetCreationTime = DateTimeUtils.Parse(root.Attribute("createdOn").Value);
                 }
                 if (root.Attribute("modifiedOn") != null)
                 {
-                    DateTime tempModificationTime = DateTimeUtils.Parse(root.Attribute("modifiedOn").Value);
-                    config.RuleSetModificationTime = tempModificationTime;
+                    config.RuleSetModificationTime = DateTimeUtils.Parse(root.Attribute("modifiedOn").Value);
                 }
 
                 // read the rules

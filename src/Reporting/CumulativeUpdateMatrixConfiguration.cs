@@ -98,13 +98,11 @@ namespace Obrotro.LTSRAssistant.Reporting
                 var linkElement = rootElement.Element("links");
                 cuMatrixConfiguration.FeedbackUrl = CommonUtils.ParseUrlString(linkElement.Element("feedback").Value);
 
-                DateTime creationTime = DateTimeUtils.Parse(rootElement.Attribute("createdOn").Value);
-                cuMatrixConfiguration.CreationTime = creationTime;
+                cuMatrixConfiguration.CreationTime = DateTimeUtils.Parse(rootElement.Attribute("createdOn").Value);
                 // modifiedOn is optional; when absent ModificationTime stays DateTime.MinValue.
                 if (rootElement.Attribute("modifiedOn") != null)
                 {
-                    DateTime modificationTime = DateTimeUtils.Parse(rootElement.Attribute("modifiedOn").Value);
-                    cuMatrixConfiguration.ModificationTime = modificationTime;
+                    cuMatrixConfiguration.ModificationTime = DateTimeUtils.Parse(rootElement.Attribute("modifiedOn").Value);
                 }
 
                 // Packages are read before components, but nothing here checks that component
