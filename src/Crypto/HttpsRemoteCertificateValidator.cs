@@ -99,10 +99,10 @@ namespace Obrotro.LTSRAssistant.Crypto
             }
         }
 
-        private string FormatServerCertificateChainErrors(X509Chain ch)
+        private string FormatServerCertificateChainErrors(X509Chain chain)
         {
             var errorsDetected = false;
-            foreach (var elementStatus in ch.ChainStatus)
+            foreach (var elementStatus in chain.ChainStatus)
             {
                 if (elementStatus.Status != X509ChainStatusFlags.NoError)
                 {
@@ -120,11 +120,11 @@ namespace Obrotro.LTSRAssistant.Crypto
             output.AppendFormat("Problems were detected in the remote server's certificate chain:");
             output.AppendLine();
 
-            output.AppendFormat("Number of certificate chain elements: {0}", ch.ChainElements.Count);
+            output.AppendFormat("Number of certificate chain elements: {0}", chain.ChainElements.Count);
             output.AppendLine();
 
             var certIndex = 0;
-            foreach (var certElement in ch.ChainElements)
+            foreach (var certElement in chain.ChainElements)
             {
                 // we just put here some well known information then user needs to check certificate and CA cert
                 // if it relates to chain level issue

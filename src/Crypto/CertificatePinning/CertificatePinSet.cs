@@ -53,11 +53,11 @@ namespace Obrotro.LTSRAssistant.Crypto.CertificatePinning
             }
         }
 
-        private String ComputeHash(X509Certificate c)
+        private String ComputeHash(X509Certificate certificate)
         {
             var hashAlgorithm = mHashFactoryMethod();
             hashAlgorithm.Initialize();
-            var hash = hashAlgorithm.ComputeHash(c.GetRawCertData());
+            var hash = hashAlgorithm.ComputeHash(certificate.GetRawCertData());
 
             var hashString = new StringBuilder();
             foreach (var b in hash)
@@ -67,26 +67,26 @@ namespace Obrotro.LTSRAssistant.Crypto.CertificatePinning
             return hashString.ToString();
         }
 
-        public Boolean Contains(X509Certificate c)
+        public Boolean Contains(X509Certificate certificate)
         {
             lock (mInstanceLock)
             {
-                return mHashes.Contains(ComputeHash(c));
+                return mHashes.Contains(ComputeHash(certificate));
             }
         }
 
-        public Boolean Add(X509Certificate c)
+        public Boolean Add(X509Certificate certificate)
         {
-            var hash = ComputeHash(c);
+            var hash = ComputeHash(certificate);
             lock (mInstanceLock)
             {
                 return mHashes.Add(hash);
             }
         }
 
-        public Boolean Remove(X509Certificate c)
+        public Boolean Remove(X509Certificate certificate)
         {
-            var hash = ComputeHash(c);
+            var hash = ComputeHash(certificate);
             lock (mInstanceLock)
             {
                 return mHashes.Remove(hash);
@@ -134,8 +134,8 @@ namespace Obrotro.LTSRAssistant.Crypto.CertificatePinning
                     {
                         throw new XmlException(Message.Exception_CannotParseCertificatePinSetDocument);
                     }
-                    var obj = (SerializedCertificatePinSet)serializer.Deserialize(pinSetReader);
-                    foreach (var certificate in obj.Pinset)
+                    var pinSet = (SerializedCertificatePinSet)serializer.Deserialize(pinSetReader);
+                    foreach (var certificate in pinSet.Pinset)
                     {
                         if (!this.mHashAlgorithmName.Equals(certificate.Hash.AlgorithmName))
                         {
