@@ -57,12 +57,12 @@ namespace Obrotro.LTSRAssistant.CISIntegration
 
         public event UploadStatusDelegate UploadStatusEvent;
 
-        public CISUploader(String userName, SecureString password, Uri btsUrl, Uri cisUrl)
+        public CISUploader(String userName, SecureString password, Uri btsUrl, Uri rttfUrl)
         {
             mUsername = userName;
             mPassword = password;
             mBtsUrl = btsUrl;
-            mRttfUrl = cisUrl;
+            mRttfUrl = rttfUrl;
             Status = UPLOADSTATUS.STATUS_STOP;
             mJsonSerializer = new JavaScriptSerializer();
 
@@ -353,7 +353,7 @@ namespace Obrotro.LTSRAssistant.CISIntegration
 
             switch (statusCode)
             {
-                case 200: // not actually an error, but just in case the method is invoked wrong way
+                case WebRequestHelper.SUCCESS: // not actually an error, but just in case the method is invoked wrong way
                     errorMsg = Message.CISUploadError_NotValidResponseFormat;
                     break;
 
@@ -482,23 +482,23 @@ namespace Obrotro.LTSRAssistant.CISIntegration
                 return "";
             }
 
-            string size;
+            string sizeUnit;
             long totalSize;
             // Units are chosen so the total shows at least 10 of them: below 10240 bytes it shows
             // bytes, below 10 MB it shows KB, otherwise MB.
             if (total < 1024 * 10)
             {
-                size = "Bytes";
+                sizeUnit = "Bytes";
                 totalSize = total;
             }
             else if (total < 1024 * 1024 * 10)
             {
-                size = "KBs";
+                sizeUnit = "KBs";
                 totalSize = total / 1024;
             }
             else
             {
-                size = "MBs";
+                sizeUnit = "MBs";
                 totalSize = total / 1024 / 1024;
             }
 
@@ -506,7 +506,7 @@ namespace Obrotro.LTSRAssistant.CISIntegration
             // are whole units and are rounded down.
             long sizeComplete = totalSize * perc / 100;
 
-            return string.Format("{0}/{1} {2} ({3}%)", sizeComplete, totalSize, size, perc);
+            return string.Format("{0}/{1} {2} ({3}%)", sizeComplete, totalSize, sizeUnit, perc);
         }
 
         private void ClearErrorMessage()
@@ -546,7 +546,7 @@ namespace Obrotro.LTSRAssistant.CISIntegration
             Int32 responseCode = SendJsonWebRequest(url, parameters, "password", this.mPassword, out jsonResponse, out errorMessage);
             parameters.Clear();
 
-            if (200 == responseCode)
+            if (WebRequestHelper.SUCCESS == responseCode)
             {
                 identityToken = GetResponseProperty(jsonResponse, "token");
             }
@@ -582,7 +582,7 @@ namespace Obrotro.LTSRAssistant.CISIntegration
             Int32 responseCode = SendJsonWebRequest(url, parameters, "identity_token", identityToken, out jsonResponse, out errorMessage);
             parameters.Clear();
 
-            if (200 == responseCode)
+            if (WebRequestHelper.SUCCESS == responseCode)
             {
                 uploadGrantToken = GetResponseProperty(jsonResponse, "token");
             }
@@ -619,7 +619,7 @@ namespace Obrotro.LTSRAssistant.CISIntegration
             Int32 responseCode = SendJsonWebRequest(url, parameters, "grant_token", uploadGrantToken, out jsonResponse, out errorMessage);
             parameters.Clear();
 
-            if (200 == responseCode)
+            if (WebRequestHelper.SUCCESS == responseCode)
             {
                 uploadToken = GetResponseProperty(jsonResponse, "token");
             }
@@ -673,7 +673,7 @@ namespace Obrotro.LTSRAssistant.CISIntegration
 
             string jsonResponse = "";
             Int32 responseCode = SendJsonWebRequest(url, new Dictionary<string, object>(), out jsonResponse, uploadToken);
-            if (200 == responseCode)
+            if (WebRequestHelper.SUCCESS == responseCode)
             {
                 uploadId = GetResponseProperty<string>(jsonResponse, "id");
             }
@@ -1019,7 +1019,7 @@ namespace Obrotro.LTSRAssistant.CISIntegration
 
                 string jsonResponse = "";
                 Int32 responseCode = SendJsonWebRequest(url, parameters, out jsonResponse, this.mUploadToken);
-                if (200 == responseCode)
+                if (WebRequestHelper.SUCCESS == responseCode)
                 {
                     // Any non-empty status is accepted for chunks before the last one. Only the
                     // final completion is checked against the value COMPLETE.
