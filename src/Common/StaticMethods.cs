@@ -104,21 +104,21 @@ namespace Obrotro.LTSRAssistant.Common
             {
                 if (mAppDataDirectory == null)
                 {
-                    var ProfileNum = 0u;
+                    var profileType = 0u;
 
-                    var SpecialFolder = Environment.SpecialFolder.LocalApplicationData;
+                    var specialFolder = Environment.SpecialFolder.LocalApplicationData;
                     // Profile types 2 and 4 select the roaming folder; any other value, or a
                     // failed call, keeps the local application data folder.
-                    if (NativeMethods.GetProfileType(out ProfileNum))
+                    if (NativeMethods.GetProfileType(out profileType))
                     {
-                        if (ProfileNum == 2u || ProfileNum == 4u)
+                        if (profileType == 2u || profileType == 4u)
                         {
-                            SpecialFolder = Environment.SpecialFolder.ApplicationData;
+                            specialFolder = Environment.SpecialFolder.ApplicationData;
                         }
                     }
 
                     // For example, a roaming profile gives %APPDATA%\Obrotro\LTSRAssistant.
-                    var appdir = Path.Combine(Environment.GetFolderPath(SpecialFolder), LTSRConstants.AppDataDirectoryRelativePath);
+                    var appdir = Path.Combine(Environment.GetFolderPath(specialFolder), LTSRConstants.AppDataDirectoryRelativePath);
                    
                     FileUtilities.CreateDirectory(appdir);
 
@@ -325,7 +325,7 @@ namespace Obrotro.LTSRAssistant.Common
                         }
 
                         // Archieve log file
-                        File.Move(logFilePath, logFilePath + ".old");
+                        File.Move(logFilePath, logFilePath + BackupFileExtension);
                     }
                     catch (IOException)
                     {
